@@ -7,7 +7,7 @@ namespace PelveNex.Models;
 /// </summary>
 public sealed record CameraPipelineDescriptor
 {
-    public CameraBackend Backend { get; init; } = CameraBackend.DirectShow;
+    public CameraBackend Backend { get; init; } = CameraBackend.UsbUvc;
 
     /// <summary>Input contract, for example MJPEG.</summary>
     public string Interface { get; init; } = string.Empty;

@@ -59,8 +59,8 @@ internal static class CrashDiagnostics
             builder
                 .AppendLine("----- SolveMex crash diagnostic -----")
                 .Append("timestamp_utc: ").AppendLine(DateTimeOffset.UtcNow.ToString("O"))
-                .Append("build_version: ").AppendLine(AppBuildInfo.Version)
-                .Append("build_identity: ").AppendLine(AppBuildInfo.IdentityLine)
+                .Append("build_version: ").AppendLine(BuildIdentity.VersionLabel)
+                .Append("build_identity: ").AppendLine(BuildIdentity.InstallProof)
                 .Append("process_id: ").AppendLine(Environment.ProcessId.ToString())
                 .Append("managed_thread_id: ").AppendLine(Environment.CurrentManagedThreadId.ToString())
                 .Append("thread_name: ").AppendLine(Thread.CurrentThread.Name ?? "(unnamed)")
