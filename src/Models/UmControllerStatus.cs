@@ -22,6 +22,14 @@ public sealed record UmControllerStatus(
     int FirmwareSub,
     int FirmwareSpecial)
 {
+    /// <summary>
+    /// Start of the LED mode cycle before any status is read, the same as after a disconnect:
+    /// the shown mode and the first mode a click selects are both 0.
+    /// </summary>
+    public const int LedModeOff = 0;
+
+    public const int LedMode800 = 0;
+
     public bool InitializationComplete => (Status & 0x01) != 0;
 
     public bool LedIsOff => (Status & 0x02) != 0;
