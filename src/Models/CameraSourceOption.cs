@@ -49,5 +49,10 @@ public sealed record CameraResolutionOption(
     public static CameraResolutionOption FromRpi(RpiCameraMode mode) => new(
         CameraBackend.RaspberryPi, mode.DisplayName, RpiMode: mode);
 
+    /// <summary>The size and frame rate of whichever mode is set; 0 when neither is.</summary>
+    public int Width => UvcMode?.Width ?? RpiMode?.Width ?? 0;
+    public int Height => UvcMode?.Height ?? RpiMode?.Height ?? 0;
+    public double DisplayFps => UvcMode?.FrameRate ?? RpiMode?.FrameRate ?? 0;
+
     public override string ToString() => DisplayName;
 }

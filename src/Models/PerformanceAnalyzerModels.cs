@@ -74,6 +74,8 @@ public sealed record LedLagTestOptions
     public int OffLevel { get; init; }
     public int OnLevel { get; init; } = 128;
     public int? RestoreLevel { get; init; }
+    /// <summary>The whole LED state read before the test, for a restore callback to put back.</summary>
+    public UmLedState? RestoreState { get; init; }
     /// <summary>
     /// The default shares the static CenterTenPercent instance; records are immutable through init,
     /// so sharing it cannot leak changes between tests.

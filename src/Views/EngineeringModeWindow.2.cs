@@ -131,7 +131,7 @@ public partial class EngineeringModeWindow : Window
         var current = _host.EngineeringCurrentResolution;
         var choices = options.Select(option =>
         {
-            return new ResolutionChoice(option.DisplayName, option, AllResolutions: false);
+            return new ResolutionChoice(option.DisplayName, option, All: false);
         }).ToArray();
 
         LagResolutionSelector.ItemsSource = choices;
@@ -145,7 +145,7 @@ public partial class EngineeringModeWindow : Window
         // always valid even with no resolutions.
         var benchmarkChoices = new List<ResolutionChoice>
         {
-            new ResolutionChoice("All supported resolutions", Option: null, AllResolutions: true)
+            new ResolutionChoice("All supported resolutions", Option: null, All: true)
         };
         benchmarkChoices.AddRange(choices);
         BenchmarkResolutionSelector.ItemsSource = benchmarkChoices;
@@ -349,9 +349,7 @@ public partial class EngineeringModeWindow : Window
             _analyzerActivated = false;
             try
             {
-                // persistRequested: false means closing the window never asks the analyzer to
-                // persist on deactivation.
-                _analyzer.Deactivate(persistRequested: false);
+                _analyzer.Deactivate();
             }
             catch (Exception exception)
             {
@@ -441,7 +439,7 @@ public partial class EngineeringModeWindow : Window
         {
             // The live panel is redrawn at once so the new window shows without waiting for the
             // timer; system metrics are skipped.
-            UpdateLiveUi(_analyzer.GetSnapshot(includeSystemMetrics: false));
+            UpdateLiveUi(_analyzer.GetSnapshot());
         }
     }
 
@@ -548,6 +546,7 @@ public partial class EngineeringModeWindow : Window
             OffLevel = 0,
             OnLevel = onLevel,
             RestoreLevel = originalLed.Level,
+            RestoreState = originalLed,
             Roi = roi
         };
     }

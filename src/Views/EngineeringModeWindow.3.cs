@@ -429,7 +429,7 @@ public partial class EngineeringModeWindow : Window
             : MetricValue<string>.Available(value);
     }
 
-    private static (int width, int height, double fps, string format) GetResolutionFields(
+    private static (int Width, int Height, double Fps, string Format) GetResolutionFields(
         CameraResolutionOption resolution)
     {
         if (resolution.UvcMode is UvcCameraMode uvc) return (uvc.Width, uvc.Height, uvc.FrameRate, uvc.PixelFormat);

@@ -95,7 +95,7 @@ public partial class EngineeringModeWindow : Window
                 await collector!.CollectAsync(token).ConfigureAwait(false));
         }
 
-        var snapshot = _analyzer.GetSnapshot(full: true);
+        var snapshot = _analyzer.GetSnapshot(includeRecentFrames: true);
         lock (_resultsGate)
             _liveSnapshots.Add(snapshot);
 

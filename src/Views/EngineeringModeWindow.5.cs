@@ -209,7 +209,7 @@ namespace PelveNex.Views
                         await _analyzer.RunLedLagTestAsync(
                             options,
                             _host.SetEngineeringLedLevelTimedAsync,
-                            async () =>
+                            async _ =>
                             {
                                 if (originalLed != null)
                                     await _host.RestoreEngineeringLedStateAsync(
@@ -454,14 +454,13 @@ namespace PelveNex.Views
                                 var led = await _analyzer.RunLedLagTestAsync(
                                     readyLedOptions,
                                     _host.SetEngineeringLedLevelTimedAsync,
-                                    () => _host.RestoreEngineeringLedStateAsync(
+                                    async _ => await _host.RestoreEngineeringLedStateAsync(
                                         readyLedOptions.RestoreState),
                                     stoppingToken);
                                 ledResult = led;
-                                // Lag is reported only when the LED test marks the performance as
-                                // valid.
-                                ledDetail = led.PerformanceSafe
-                                    ? $"LED: {FormatMs(led.MedianLatencyMs)} " +
+                                // Lag is reported only when the LED test produced a valid sample.
+                                ledDetail = led.Statistics.ValidSamples > 0
+                                    ? $"LED: {FormatMilliseconds(led.Statistics.MedianMilliseconds)} " +
                                         "end-to-end lag."
                                     : "Benchmark performance was invalid beside " +
                                         "LED readiness; lag is N/A.";

@@ -113,7 +113,7 @@ internal EngineeringModeWindow(MainWindow? host, PerformanceAnalyzerService? ana
             CpuModelText.Text = _host.CreateEngineeringSessionMetadata().Processor;
 
             RefreshResolutionChoices(force: true);
-            UpdateLiveUi(_analyzer.GetSnapshot(includeFrameImages: false));
+            UpdateLiveUi(_analyzer.GetSnapshot(includeRecentFrames: false));
             UpdateSystemUi(_latestSystemMetrics);
 
             _uiTimer.Start();
@@ -176,7 +176,7 @@ internal EngineeringModeWindow(MainWindow? host, PerformanceAnalyzerService? ana
 
         try
         {
-            var live = SynchronizeLiveCameraSession(_analyzer.GetSnapshot(includeFrameImages: false));
+            var live = SynchronizeLiveCameraSession(_analyzer.GetSnapshot(includeRecentFrames: false));
             UpdateLiveUi(live);
             StorePeriodicSnapshot(live);
             RefreshResolutionChoices(force: false);
@@ -318,8 +318,8 @@ internal EngineeringModeWindow(MainWindow? host, PerformanceAnalyzerService? ana
     }
 
     /// <summary>
-    /// Unlike the periodic path, this takes a snapshot with frame images and is not rate-limited,
-    /// so each call adds an entry; it still respects the storage cap.
+    /// Unlike the periodic path, this takes a snapshot with the recent frame telemetry and is not
+    /// rate-limited, so each call adds an entry; it still respects the storage cap.
     /// </summary>
     private void StoreDetailedSnapshot()
     {
@@ -329,7 +329,7 @@ internal EngineeringModeWindow(MainWindow? host, PerformanceAnalyzerService? ana
         }
         lock (_resultsGate)
         {
-            _liveSnapshots.Add(_analyzer.GetSnapshot(includeFrameImages: true));
+            _liveSnapshots.Add(_analyzer.GetSnapshot(includeRecentFrames: true));
             if (_liveSnapshots.Count > MaximumStoredLiveSnapshots)
             {
                 _liveSnapshots.RemoveRange(0, _liveSnapshots.Count - MaximumStoredLiveSnapshots);

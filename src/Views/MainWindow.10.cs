@@ -250,7 +250,7 @@ public partial class MainWindow : Window
         UpdateImageFeatureOverlays(false);
         // Request one fresh producer result immediately so CLEAR and
         // reopening charts remain visibly coherent.
-        RequestAnalysisRefresh(forceFreshCapture: true);
+        RequestAnalysisRefresh(force: true);
         StatusMessageText.Text = kinds == ViewAnalysisKind.None
             ? "IMAGE analysis closed."
             : "IMAGE ANALYZE: " + kinds.ToString().ToUpperInvariant();

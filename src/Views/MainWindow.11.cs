@@ -190,7 +190,7 @@ public partial class MainWindow : Window
         ShowRestoredImageCategory(category);
         // The overlays are redrawn without re-running analysis, which would replace the state just
         // restored.
-        UpdateImageFeatureOverlays(refreshAnalysis: false);
+        UpdateImageFeatureOverlays(false);
         RenderFrozenImageIfAvailable();
         RenderStaticFusionIfActive();
     }
@@ -240,7 +240,7 @@ public partial class MainWindow : Window
             case ImageMenuCategory.Pip:
                 ShowImageCategory(ImagePipSubmenuPanel, PipCategoryButton);
                 break;
-            case ImageMenuCategory.QrCode:
+            case ImageMenuCategory.Qr:
                 ShowImageCategory(ImageQrSubmenuPanel, QrCategoryButton);
                 break;
             case ImageMenuCategory.Text:
@@ -374,7 +374,7 @@ public partial class MainWindow : Window
     private void FinishCurrentOpenMeasurement()
     {
         // An edit in progress is committed before the pending points are read.
-        StopMeasurementPointerUpdates(finalizeEdit: true);
+        StopMeasurementPointerUpdates(applyPending: true);
         if (_activeMeasurementTool != MeasurementTool.Polygon &&
             _activeMeasurementTool != MeasurementTool.Polyline &&
             _activeMeasurementTool != MeasurementTool.Curve)

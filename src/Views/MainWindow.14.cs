@@ -9,12 +9,6 @@ namespace PelveNex.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// One focus-sweep reading: the motor position, its sharpness score, and the frame sequence,
-    /// elapsed time and timestamp that tie the score to a frame.
-    /// </summary>
-    private readonly record struct FullRangeFocusSample(int Position, double Score, long FrameSequence, TimeSpan Elapsed, long FrameTimestamp);
-
-    /// <summary>
     /// SourceGeneration lets a frame be matched to the camera source it came from.
     /// </summary>
     private readonly record struct FullRangeFocusFrame(long Sequence, double Score, long SourceGeneration, long Timestamp);
@@ -37,11 +31,4 @@ public partial class MainWindow : Window
         bool FocusRoiInitialized,
         double[]? FocusHistory,
         long FocusHistorySourceGeneration);
-    /// <summary>
-    /// Snapshots carry the source and state generations they were computed under.
-    /// </summary>
-    private sealed record AnalysisPublication(
-        IReadOnlyList<ViewAnalysisSnapshot> Snapshots,
-        long SourceGeneration,
-        long StateGeneration);
 }

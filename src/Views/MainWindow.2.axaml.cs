@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         CameraResolutionOption resolution,
         CancellationToken cancellationToken)
     {
-        if (source.Backend == CameraBackend.Uvc &&
+        if (source.Backend == CameraBackend.UsbUvc &&
             source.UvcDevice is not null &&
             resolution.UvcMode is not null)
         {
@@ -339,7 +339,7 @@ public partial class MainWindow : Window
 
     private void OnAutoCloseClick(object? sender, RoutedEventArgs e)
     {
-        ClearAutoGeometrySession(resumeLive: true);
+        ClearAutoGeometrySession(restoreLive: true);
         CloseAllWorkspacePanels();
         StatusMessageText.Text = "AUTO recognition cleared and controls closed; LIVE resumed when applicable.";
     }
@@ -733,7 +733,7 @@ public partial class MainWindow : Window
     {
         CancelFullRangeAfRoiSetupForReset();
         CancelAutoCalibrationReview(resumeLive: true);
-        ClearAutoGeometrySession(resumeLive: true);
+        ClearAutoGeometrySession(restoreLive: true);
         ResetImageFeatureState();
         SetImageProcessingMode(ImageProcessingMode.Color);
         FitImageToViewport();
@@ -744,7 +744,7 @@ public partial class MainWindow : Window
     {
         CancelFullRangeAfRoiSetupForReset();
         CancelAutoCalibrationReview(resumeLive: true);
-        ClearAutoGeometrySession(resumeLive: true);
+        ClearAutoGeometrySession(restoreLive: true);
 
         ResetImageFeatureState();
         SetImageProcessingMode(ImageProcessingMode.Color);

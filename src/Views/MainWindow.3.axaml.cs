@@ -117,26 +117,26 @@ namespace PelveNex.Views
                 : "NEED CAL";
 
             return new InspectionSnapshot(
-                CalibrationSummary: calibrationSummary,
+                CalibrationState: calibrationSummary,
                 CalibrationDetail: calibrationDetail,
-                CameraDevice: cameraDevice,
-                CameraMode: cameraMode,
-                CameraStatus: CameraBadgeText.Text ?? "CAM Disconnected",
-                CameraStatusColor: cameraColor,
-                StateKey: key,
-                StateColor: stateColor,
-                ViewerMode: GetImageAreaLabel() + " / " + _imageProcessingMode.ToString().ToUpperInvariant(),
-                Zoom: liveOrFrozenImageAvailable ? $"{_digitalZoom:0.00}×" : "--",
-                FieldOfView: fieldWidth,
-                PixelScale: pixelScale,
-                FocusPlacement: focus,
-                FocusStrategy: "--",
-                LightingLevel: led,
+                Source: cameraDevice,
+                Resolution: cameraMode,
+                CameraState: CameraBadgeText.Text ?? "CAM Disconnected",
+                CameraStateColor: cameraColor,
+                ImageState: key,
+                ImageStateColor: stateColor,
+                ImageMode: GetImageAreaLabel() + " / " + _imageProcessingMode.ToString().ToUpperInvariant(),
+                DigitalZoom: liveOrFrozenImageAvailable ? $"{_digitalZoom:0.00}×" : "--",
+                Fov: fieldWidth,
+                Scale: pixelScale,
+                FocusPosition: focus,
+                ScreenMagnification: "--",
+                Led: led,
                 Controller: controller,
                 MeasurementCount: _measurements.Count,
-                MeasurementTool: MeasurementStatusText.Text ?? "Select a measurement tool",
-                Measurements: measurements,
-                LastMessage: StatusMessageText.Text ?? "Inspection shows information only; image viewing belongs to IMAGE > PIP.");
+                MeasurementState: MeasurementStatusText.Text ?? "Select a measurement tool",
+                MeasurementResults: measurements,
+                Status: StatusMessageText.Text ?? "Inspection shows information only; image viewing belongs to IMAGE > PIP.");
         }
 
         private void OnImageViewportPointerWheelChanged(
@@ -187,7 +187,7 @@ namespace PelveNex.Views
                 pointerProperties.IsLeftButtonPressed &&
                 _activeMeasurementTool == MeasurementTool.None)
             {
-                _ = ReturnToLiveFromLoadedMediaAsync("image click");
+                _ = CloseLoadedMediaAsync("image click");
                 e.Handled = true;
                 return;
             }
@@ -290,7 +290,7 @@ namespace PelveNex.Views
             object? sender,
             PointerCaptureLostEventArgs e)
         {
-            EndCompareAlignmentDrag(rerenderOnCancel: true);
+            EndCompareAlignmentDrag();
             HandleImageFeaturePointerCaptureLost();
             EndImagePan();
         }
@@ -692,7 +692,7 @@ namespace PelveNex.Views
             // still in effect, such as a cropped ROI, visible PIP or gamma other than 1.
             SetToolButtonState(
                 RoiCategoryButton,
-                categoryButton == RoiCategoryButton || _viewRoiSize != ViewRoiSize.Full);
+                categoryButton == RoiCategoryButton || _viewRoiSize != ViewRoiFull);
             SetToolButtonState(
                 OverlayCategoryButton,
                 categoryButton == OverlayCategoryButton || _calibrationOverlayMode != CalibrationOverlayMode.Off);
@@ -729,9 +729,9 @@ namespace PelveNex.Views
             SetToolButtonState(
                 MapCategoryButton,
                 categoryButton == MapCategoryButton ||
-                _imageProcessingMode is ImageProcessingMode.Heatmap
-                    or ImageProcessingMode.Contour
-                    or ImageProcessingMode.FalseColor);
+                _imageProcessingMode is ImageProcessingMode.Jet
+                    or ImageProcessingMode.Hot
+                    or ImageProcessingMode.Turbo);
             SetToolButtonState(
                 FxCategoryButton,
                 categoryButton == FxCategoryButton ||
@@ -741,7 +741,7 @@ namespace PelveNex.Views
                 Math.Abs(_gammaLevel - 1d) >= 0.001);
             SetToolButtonState(
                 AnalyzeCategoryButton,
-                categoryButton == AnalyzeCategoryButton || _analysisKind != AnalysisKind.None);
+                categoryButton == AnalyzeCategoryButton || _analysisKind != ViewAnalysisKind.None);
             UpdateImageOverlayMenuStatus();
             SetRecognitionBoxButtonState();
         }
@@ -774,9 +774,9 @@ namespace PelveNex.Views
             {
                 ShowImageCategory(ImageEdgeSubmenuPanel, EdgeCategoryButton);
             }
-            else if (mode is ImageProcessingMode.Heatmap
-                or ImageProcessingMode.Contour
-                or ImageProcessingMode.FalseColor)
+            else if (mode is ImageProcessingMode.Jet
+                or ImageProcessingMode.Hot
+                or ImageProcessingMode.Turbo)
             {
                 ShowImageCategory(ImageMapSubmenuPanel, MapCategoryButton);
             }

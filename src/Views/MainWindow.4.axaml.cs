@@ -539,7 +539,7 @@ public partial class MainWindow
                 ResetCompareAlignment();
                 break;
             case 17:
-                ClearCompareState(restoreLiveView: true);
+                ClearCompareState(render: true);
                 StatusMessageText.Text = "MULTI COMPARE: Reference and alignment cleared.";
                 break;
         }
@@ -760,7 +760,7 @@ public partial class MainWindow
 
         // Ends any alignment drag in progress so it cannot move the reference after the mode
         // changed.
-        EndCompareAlignmentDrag(normalQuality: false);
+        EndCompareAlignmentDrag();
         RenderCurrentCompareFrame();
         UpdateCompareControls();
         StatusMessageText.Text = mode switch

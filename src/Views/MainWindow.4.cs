@@ -335,7 +335,7 @@ public partial class MainWindow : Window
         }
         if (_loadedMediaActive)
         {
-            await ReturnToLiveFromLoadedMediaAsync("top LIVE button");
+            await CloseLoadedMediaAsync("top LIVE button");
             return;
         }
         if (_videoRecorder.IsRecording)
@@ -391,7 +391,7 @@ public partial class MainWindow : Window
             // depends on this flag.
             _frozenCaptureStoppedLiveStream = false;
         }
-        InvalidateAnalysisSource(preserveVisibleHistory: false);
+        InvalidateAnalysisSource();
         RequestAnalysisRefresh(force: true);
         SetFreezeButtonState(true, false);
         SynchronizeInspectionWindow();
@@ -429,7 +429,7 @@ public partial class MainWindow : Window
         {
             // Stop all camera paths so there cannot be two capture sessions
             // contending for the same device node.
-            await StopAllCameraBackendsAsync(shutdownMicroscope: false);
+            await StopAllCameraBackendsAsync(clearImage: false);
 
             var still = await CaptureSelectedStillFrameAsync(
                 source,
@@ -437,12 +437,12 @@ public partial class MainWindow : Window
                 _windowLifetimeCancellation.Token);
             lock (_cameraFrameLock)
             {
-                _frozenCameraFrame = still.Frame;
+                _frozenCameraFrame = still.Pixels;
                 _frozenProcessedCameraFrame = null;
                 _frozenFrameWidth = still.Width;
                 _frozenFrameHeight = still.Height;
             }
-            InvalidateAnalysisSource(preserveVisibleHistory: false);
+            InvalidateAnalysisSource();
 
             // Processing settings are snapshotted under the lock so the background Process call
             // sees one consistent set.
@@ -459,9 +459,9 @@ public partial class MainWindow : Window
             // allocated.
             if (HasImageProcessingEffect(mode, gamma))
             {
-                var processed = new byte[still.Frame.Length];
+                var processed = new byte[still.Pixels.Length];
                 await Task.Run(() => _frozenImageProcessing.Process(
-                    still.Frame,
+                    still.Pixels,
                     processed,
                     still.Width,
                     still.Height,
@@ -475,7 +475,7 @@ public partial class MainWindow : Window
                     // A new Freeze may have replaced the still during an
                     // awaited acquisition. Never attach this processed pair
                     // to a different native source frame.
-                    if (ReferenceEquals(_frozenCameraFrame, still.Frame))
+                    if (ReferenceEquals(_frozenCameraFrame, still.Pixels))
                     {
                         _frozenProcessedCameraFrame = processed;
                     }
@@ -485,18 +485,14 @@ public partial class MainWindow : Window
                 WriteCameraBitmapPixels(
                     processed,
                     still.Width,
-                    still.Height,
-                    publishPerformanceFrame: true,
-                    updateStatusText: false);
+                    still.Height);
             }
             else
             {
                 WriteCameraBitmapPixels(
-                    still.Frame,
+                    still.Pixels,
                     still.Width,
-                    still.Height,
-                    publishPerformanceFrame: true,
-                    updateStatusText: false);
+                    still.Height);
             }
             // Recorded so that later rendering and zoom code knows the bitmap now has native still
             // dimensions.
@@ -535,7 +531,7 @@ public partial class MainWindow : Window
                 _frozenFrameWidth = previewWidth;
                 _frozenFrameHeight = previewHeight;
             }
-            InvalidateAnalysisSource(preserveVisibleHistory: false);
+            InvalidateAnalysisSource();
             RequestAnalysisRefresh(force: true);
             _lastRenderedFrameWidth = previewWidth;
             _lastRenderedFrameHeight = previewHeight;

@@ -1015,7 +1015,7 @@ public partial class MainWindow : Window
 
         // For the UVC USB backend the pipeline rate is capped at 30; a 60 fps mode reports
         // RequestedFps 60 and PipelineRequestedFps 30.
-        var uvcBackendFps = source.Backend == CameraBackend.UvcUsb
+        var uvcBackendFps = source.Backend == CameraBackend.UsbUvc
             ? Math.Min(30.0, captureFps)
             : captureFps;
 

@@ -195,7 +195,7 @@ public partial class MainWindow : Window
         {
             IReadOnlyList<ImageCoordinate> arcPoints =
                 SampleArc(arcCenter, arcRadius, startAngle, sweep);
-            DrawImagePolyline(arcPoints, markerBrush);
+            DrawImagePolyline(arcPoints, markerBrush, false);
         }
         else if (tool == MeasurementTool.Polygon)
         {
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
         else if (tool == MeasurementTool.Curve)
         {
             IReadOnlyList<ImageCoordinate> curvePoints = SampleSmoothCurve(points);
-            DrawImagePolyline(curvePoints, markerBrush);
+            DrawImagePolyline(curvePoints, markerBrush, false);
         }
 
         if (string.IsNullOrWhiteSpace(label))
@@ -459,7 +459,7 @@ public partial class MainWindow : Window
         }
         if (_loadedMediaActive)
         {
-            await ReturnToLiveFromLoadedMediaAsync("CAMERA LIVE button");
+            await CloseLoadedMediaAsync("CAMERA LIVE button");
         }
         else if (_isFrozen)
         {
@@ -496,8 +496,8 @@ public partial class MainWindow : Window
             return;
         }
         await ScanAndStartCameraAsync(
-            rescan: true,
-            reason: "Manual RESCAN requested.");
+            _windowLifetimeCancellation.Token, resetDiagnostics: true,
+            diagnosticContext: "Manual RESCAN requested.");
     }
 
     private bool IsVerifiedUmMicroscopeConnected

@@ -137,17 +137,16 @@ public partial class MainWindow : Window
         {
             _fullRangeAfResolutionRestoreFailed = true;
             TraceFullRangeAf("RESOLUTION RESTORE SKIPPED: UVC device was removed");
-            SetFullRangeAfStage("RESTORE MANUALLY", topmost: true);
+            SetFullRangeAfStage("RESTORE MANUALLY");
             StatusMessageText.Text =
                 "FULL RANGE AF stopped safely; the camera was removed, " +
                 "so the previous resolution was not reopened.";
             return;
         }
 
-        SetFullRangeAfStage("RESTORE", topmost: true);
+        SetFullRangeAfStage("RESTORE");
         SetFullRangeAfCurveProgress(
-            "RESTORING " + context.OriginalResolution.DisplayName, 100,
-            topmost: true);
+            "RESTORING " + context.OriginalResolution.DisplayName, 100);
         StatusMessageText.Text =
             "FULL RANGE AF finished — restoring " +
             context.OriginalResolution.DisplayName + "...";
@@ -175,7 +174,7 @@ public partial class MainWindow : Window
                 "RESOLUTION RESTORE ERROR " +
                 ex.GetType().Name + ": " + ex.Message);
             SetFullRangeAfStage(
-                "RESTORE MANUALLY", topmost: true);
+                "RESTORE MANUALLY");
             StatusMessageText.Text =
                 "Focus position was preserved, but " +
                 context.OriginalResolution.DisplayName +
@@ -255,11 +254,10 @@ public partial class MainWindow : Window
             $"fineHalfRange={100} " +
             $"fineStep={FullRangeAfSecondPassSampleSpacing}");
 
-        SetFullRangeAfStage("1/5 TO 0", topmost: true);
+        SetFullRangeAfStage("1/5 TO 0");
         SetFullRangeAfCurveProgress(
             "1/5 · POSITION 0",
-            0,
-            topmost: true);
+            0);
         StatusMessageText.Text =
             $"FULL RANGE AF 1/5 — returning from {originalPosition} to Position 0.";
         var zeroPosition = await MoveToAssignedPositionAsync(
@@ -279,8 +277,8 @@ public partial class MainWindow : Window
             $"1/5 BASELINE actual={zeroPosition} score={zeroBaseline.Score:0.###} " +
             $"frame={zeroBaseline.FrameSequence} frameTimestamp={zeroBaseline.FrameTimestamp}");
 
-        SetFullRangeAfStage("2/5 COARSE", topmost: true);
-        SetFullRangeAfCurveProgress("2/5 · 0%", 0, topmost: true);
+        SetFullRangeAfStage("2/5 COARSE");
+        SetFullRangeAfCurveProgress("2/5 · 0%", 0);
         StatusMessageText.Text =
             $"FULL RANGE AF 2/5 — position-synchronised coarse scan 0 → {travelMaximum}.";
         // The baseline sample at position 0 becomes the first coarse sample. The scan itself
@@ -320,8 +318,8 @@ public partial class MainWindow : Window
                 coarseSamples,
                 out var coarsePeak))
         {
-            SetFullRangeAfStage("NO FOCUS DATA", topmost: true);
-            SetFullRangeAfCurveProgress("2/5 · FAILED", 0, topmost: true);
+            SetFullRangeAfStage("NO FOCUS DATA");
+            SetFullRangeAfCurveProgress("2/5 · FAILED", 0);
             await _serial.StopAllAsync(cancellationToken);
             StatusMessageText.Text =
                 "FULL RANGE AF stopped safely because no finite coarse " +
@@ -344,11 +342,10 @@ public partial class MainWindow : Window
         // The fine window is clamped to the travel. Example: a coarse peak at 50 with a maximum of
         // 1000 gives a window of 0–150.
         var fineEnd = Math.Min(travelMaximum, coarsePeak.Position + coarseHalfRange);
-        SetFullRangeAfStage("3/5 FINE START", topmost: true);
+        SetFullRangeAfStage("3/5 FINE START");
         SetFullRangeAfCurveProgress(
             "3/5 · RETURN TO FINE START",
-            40,
-            topmost: true);
+            40);
         StatusMessageText.Text =
             $"FULL RANGE AF 3/5 — coarse peak {coarsePeak.Position}; moving to fine start {fineStart}.";
         await _serial.StopAllAsync(cancellationToken);
@@ -374,11 +371,10 @@ public partial class MainWindow : Window
             $"AUTHORITATIVE FINE PEAK target={finePeak.Position} " +
             $"score={finePeak.Score:0.###}");
 
-        SetFullRangeAfStage("5/5 FINAL", topmost: true);
+        SetFullRangeAfStage("5/5 FINAL");
         SetFullRangeAfCurveProgress(
             "5/5 · FINAL POSITION",
-            90,
-            topmost: true);
+            90);
         var finalPosition = await MoveToAssignedPositionAsync(
             finePeak.Position,
             FullRangeAfFineStepTimeout,
@@ -394,11 +390,10 @@ public partial class MainWindow : Window
             FullRangeAfFrameTimeout,
             cancellationToken);
 
-        SetFullRangeAfStage("COMPLETE", topmost: true);
+        SetFullRangeAfStage("COMPLETE");
         SetFullRangeAfCurveProgress(
             $"5/5 · 100% · POS {finalPosition} · PEAK {finePeak.Score:0.0}",
-            100,
-            topmost: true);
+            100);
         StatusMessageText.Text =
             $"FULL RANGE AF complete — stopped at confirmed position {finalPosition}; PEAK {finePeak.Score:0.0}; VERIFIED FOCUS {finalSample.Score:0.0}.";
         TraceFullRangeAf(
@@ -472,11 +467,10 @@ public partial class MainWindow : Window
             var progress = maximumPosition <= 0
                 ? 100
                 : Math.Clamp(actualPosition * 100.0 / maximumPosition, 0, 100);
-            SetFullRangeAfStage($"2/5 {progress:0}%", topmost: true);
+            SetFullRangeAfStage($"2/5 {progress:0}%");
             SetFullRangeAfCurveProgress(
                 $"2/5 · {progress:0}%",
-                progress,
-                topmost: true);
+                progress);
             StatusMessageText.Text =
                 $"FULL RANGE AF 2/5 POSITION SYNC — TARGET {target} · " +
                 $"POS {actualPosition} · FOCUS {score:0.0} · " +
@@ -522,11 +516,10 @@ public partial class MainWindow : Window
         if (forwardTargets.Count < 3)
             throw new InvalidOperationException($"The ±{halfRange} focus window is too small.");
 
-        SetFullRangeAfStage($"{passNumber}/5 FINE", topmost: true);
+        SetFullRangeAfStage($"{passNumber}/5 FINE");
         SetFullRangeAfCurveProgress(
             $"{passNumber}/5 · 0%",
-            0,
-            topmost: true);
+            0);
         TraceFullRangeAf(
             $"ENTER PASS {passNumber}/5 halfRange={halfRange} center={center} " +
             $"range={start}-{end} spacing={sampleSpacing} frames={framesPerPoint}");
@@ -590,12 +583,10 @@ public partial class MainWindow : Window
                 ? 0
                 : completedTargets * 100.0 / totalTargets;
             SetFullRangeAfStage(
-                $"{passNumber}/5 {passProgress:0}%",
-                topmost: true);
+                $"{passNumber}/5 {passProgress:0}%");
             SetFullRangeAfCurveProgress(
                 $"{passNumber}/5 · {passProgress:0}%",
-                passProgress,
-                topmost: true);
+                passProgress);
         }
 
 
@@ -614,8 +605,7 @@ public partial class MainWindow : Window
             $"score={peak.Score:0.###}");
         SetFullRangeAfCurveProgress(
             $"{passNumber}/5 · 100%",
-            100,
-            topmost: true);
+            100);
         StatusMessageText.Text =
             $"FULL RANGE AF {passNumber}/5 complete — ±{halfRange} peak {peak.Position} · FOCUS {peak.Score:0.0}.";
         return peak;

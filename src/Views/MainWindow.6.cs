@@ -229,7 +229,7 @@ public partial class MainWindow
         {
             // A camera with no allowed mode must stop before the blocked state is shown, otherwise
             // the stream would keep running behind the disabled UI.
-            await StopAllCameraBackendsAsync(restorePirometerAfterStop: false);
+            await StopAllCameraBackendsAsync();
             ShowUnverifiedCameraBlocked(source);
             return;
         }
@@ -241,7 +241,7 @@ public partial class MainWindow
         // start path.
         if (IsAnyCameraRunning && !Equals(previous, lowest))
         {
-            ResetMeasurementsForSourceChange(clearCalibration: false);
+            ResetMeasurementsForSourceChange(preserveCalibration: true);
             if (!await StartCameraSourceAsync(source, lowest))
             {
                 return;
@@ -491,7 +491,7 @@ public partial class MainWindow
         // Switching sources describes a new capture environment. Any previous
         // measurement belonged to the old source and cannot be carried forward.
         ResumeLiveDisplayState();
-        ResetMeasurementsForSourceChange(clearCalibration: false);
+        ResetMeasurementsForSourceChange(preserveCalibration: true);
 
         var previous = _selectedCameraSource;
         var previousResolution = _selectedResolutionOption;
@@ -507,7 +507,7 @@ public partial class MainWindow
         {
             // Every backend is stopped before the new source starts, so two sources never hold
             // capture at once.
-            await StopAllCameraBackendsAsync(restorePirometerAfterStop: false);
+            await StopAllCameraBackendsAsync();
             var resolution = UpdateResolutionSelector(requested);
             var success = await StartCameraSourceAsync(requested, resolution);
             // On failure the previous source and resolution are restored. The second error message
@@ -603,7 +603,7 @@ public partial class MainWindow
         // measurement belonged to the previous resolution and cannot be used
         // after it changes.
         ResumeLiveDisplayState();
-        ResetMeasurementsForSourceChange(clearCalibration: true);
+        ResetMeasurementsForSourceChange(preserveCalibration: false);
         _millimetresPerPixel = null;
         UpdateCalibrationControls();
 
@@ -623,7 +623,7 @@ public partial class MainWindow
 
         try
         {
-            await StopAllCameraBackendsAsync(restorePirometerAfterStop: false);
+            await StopAllCameraBackendsAsync();
             var success = await StartCameraSourceAsync(source, requested);
             if (success)
             {
@@ -662,7 +662,7 @@ public partial class MainWindow
             // instead of left in a mismatched coordinate space.
             if (!calibrationSwitchSucceeded)
             {
-                ResetCalibrationForSourceChange(clearUi: false);
+                ResetCalibrationForSourceChange();
             }
 
             _cameraOperationInProgress = false;
@@ -717,7 +717,7 @@ public partial class MainWindow
             }
 
             // Detach the previous backend before scheduling the next complete rescan.
-            await StopAllCameraBackendsAsync(restorePirometerAfterStop: true);
+            await StopAllCameraBackendsAsync();
 
             var retryDelay = attempt switch
             {

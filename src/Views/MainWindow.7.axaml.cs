@@ -14,7 +14,6 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Rendering;
 using Avalonia.Threading;
-using PelveNex.Converters;
 using PelveNex.Models;
 using PelveNex.Services;
 
@@ -570,7 +569,7 @@ public partial class MainWindow : Window
         // Repeated measurements at one position are reduced to their median before the peak is
         // chosen. On equal scores the lowest position wins.
         var ordered = measurements
-            .GroupBy(item => item.Position)
+            .GroupBy(item => item.ActualPosition)
             .Select(group => (
                 Position: group.Key,
                 Score: Median(group.Select(item => item.Score))))

@@ -22,8 +22,6 @@ using PelveNex.ViewModels;
 using PelveNex.Services;
 using ZXing;
 using ZXing.Common;
-using BitmapServices = PelveNex.Services.BitmapServices;
-using OpenCvSharp = PelveNex.Services.OpenCvManagedBridge;
 
 namespace PelveNex.Views;
 
@@ -78,7 +76,7 @@ public partial class MainWindow : Window
     private static readonly object FullRangeAfTraceGate = new();
 
     private static readonly string[] HelpLocales = { "en", "zh-TW", "ja", "ko" };
-    private static readonly FontFamily KoreanHelpFontFamily = new("avares://PelveNex/Assets/Fonts#Noto Sans KR");
+    private static readonly FontFamily KoreanHelpFontFamily = new("avares://PelveNex/Assets/Fonts#Noto Sans KR, $Default");
     private static readonly int[] PipMagnifications = { 2, 4, 8 };
 
     private static readonly ViewAnalysisKind[] IndividualAnalysisKinds =

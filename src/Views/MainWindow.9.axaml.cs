@@ -132,9 +132,9 @@ public partial class MainWindow : Window
             }
 
             // Recording is stopped before the source switches so the AVI never receives frames
-            // from the loaded file; it is queued as a normal capture.
+            // from the loaded file; the AVI is saved as usual.
             if (_videoRecorder.IsRecording)
-                await StopVideoRecordingAsync("LOAD requested", saveToCaptureQueue: true);
+                await StopVideoRecordingAsync("LOAD requested");
 
             // Set before any teardown so a failure from here on restores the live camera in the
             // catch block; failures during probing or decoding leave the running camera untouched.
@@ -172,8 +172,8 @@ public partial class MainWindow : Window
             // ROI or its old calibration. Prefer a valid calibration sidecar
             // when one is present; otherwise clear the calibration so the
             // image cannot inherit stale measurements.
-            ResetCalibrationForSourceChange(resetMeasurements: false);
-            ClearMeasurements(refreshImage: false);
+            ResetCalibrationForSourceChange();
+            ClearMeasurements();
             ClearMeasurementUndoSnapshot();
             SetImageProcessingMode(ImageProcessingMode.Color);
 
@@ -216,7 +216,7 @@ public partial class MainWindow : Window
                 if (loadedCalibration is not null)
                     RestoreLoadedCaptureCalibration(loadedCalibration);
 
-                RequestAnalysisRefresh(immediate: true);
+                RequestAnalysisRefresh(force: true);
                 ShowLoadedMediaBanner(
                     loadedCalibration is null ? "LOADED IMAGE • FROZEN" : "LOADED IMAGE • CALIBRATED",
                     fileName,
@@ -267,7 +267,7 @@ public partial class MainWindow : Window
                 StatusMessageText.Text = $"LOADED VIDEO • PLAYING — {fileName}";
             }
 
-            SetFreezeButtonState(true);
+            SetFreezeButtonState(true, false);
             SetCameraState(isVideo ? "FILE Video" : "FILE Image", "#8A63B8");
             SetCameraControls(false, false);
             SynchronizeInspectionWindow(isVideo ? "LOADED VIDEO" : "LOADED IMAGE");
@@ -309,7 +309,7 @@ public partial class MainWindow : Window
         // below.
         if (_videoRecorder.IsRecording)
         {
-            await StopVideoRecordingAsync("REC button", saveToCaptureQueue: true);
+            await StopVideoRecordingAsync("REC button");
             return;
         }
 
@@ -355,14 +355,15 @@ public partial class MainWindow : Window
                     snapshot.Height);
 
                 await Task.Run(() =>
-                    ImageProcessingService.ProcessBgr24(
+                    new ImageProcessingService().Process(
                         recordingSource,
                         recordingFrame,
                         snapshot.Width,
                         snapshot.Height,
                         snapshot.Mode,
-                        snapshot.GammaLevel,
-                        region),
+                        snapshot.BinaryThreshold,
+                        region,
+                        snapshot.GammaLevel),
                     _windowLifetimeCancellation.Token);
             }
 

@@ -161,7 +161,7 @@ namespace PelveNex.Views
 
         private void SetRecognitionBoxButtonState()
         {
-            var qrCategory = _imageMenuCategory == ImageMenuCategory.QrCode;
+            var qrCategory = _imageMenuCategory == ImageMenuCategory.Qr;
             var textCategory = _imageMenuCategory == ImageMenuCategory.Text;
             SetToolButtonState(QrDrawBoxButton, qrCategory && _recognitionBoxArmed);
             SetToolButtonState(TextDrawBoxButton, textCategory && _recognitionBoxArmed);
@@ -192,7 +192,7 @@ namespace PelveNex.Views
             SetToolButtonState(RoiFullButton, _viewRoiSize == -1);
             SetToolButtonState(RoiOffButton, _viewRoiSize == 0);
             SetToolButtonState(RoiCategoryButton, _viewRoiSize != 0 || _imageMenuCategory == ImageMenuCategory.Roi);
-            UpdateImageFeatureOverlays(includeRoiFrame: false);
+            UpdateImageFeatureOverlays(false);
             RenderFrozenImageIfAvailable();
             RenderStaticFusionIfActive();
             RequestAnalysisRefresh(true);
@@ -429,8 +429,9 @@ namespace PelveNex.Views
                 var options = _viewRoiSize == -1
                     ? BarcodeRecognitionOptions.FullArea()
                     : new BarcodeRecognitionOptions { RegionMode = BarcodeRecognitionRegionMode.SolidView, RegionSize = _viewRoiSize };
+                using var frame = await CreateFrameCaptureAsync(CaptureImageKind.Raw);
                 var result = await RecognitionImageBuilder.RecognizeBarcodesAsync(
-                    _mainFramePngBytes,
+                    EncodePng(frame.Bitmap),
                     GetRecognitionRegion,
                     GetRecognitionAreaLabel(),
                     options,

@@ -411,7 +411,7 @@ public partial class MainWindow
         // the restore.
         var denoiseStrength = Enum.TryParse<DenoiseStrength>(aip.DenoiseStrength, true, out var parsed)
             ? parsed
-            : DenoiseStrength.Normal;
+            : DenoiseStrength.Standard;
         _denoiseSettings = DenoiseSettings.For(
             denoiseStrength,
             Math.Clamp(aip.DenoiseHistoryFrames, 2, 8)) with
@@ -540,7 +540,7 @@ public partial class MainWindow
                 Text = result.Text,
                 FontSize = result.FontSize
             };
-            RedrawMeasurements(rebuildAutoMeasurementOverlays: true);
+            RedrawMeasurements(true);
             UpdateMeasurementStatus("TEXT: selected annotation updated.");
             return;
         }
@@ -624,7 +624,7 @@ public partial class MainWindow
     private void SetAnnotationInputMode(AnnotationInputMode mode)
     {
         // Retire any active annotation gesture before replacing its input mode.
-        CancelActiveAnnotationPointer(renderActivation: false);
+        CancelActiveAnnotationPointer(commitDraw: false);
         _annotationInputMode = mode;
         if (mode != AnnotationInputMode.TextPlacement)
         {
@@ -673,7 +673,7 @@ public partial class MainWindow
             // Placement mode is left after one click, so each TEXT dialog places exactly one
             // label.
             SetAnnotationInputMode(AnnotationInputMode.None);
-            RedrawMeasurements(rebuildAutoMeasurementOverlays: true);
+            RedrawMeasurements(true);
             UpdateMeasurementStatus("TEXT placed · use SEL to move or edit it.");
             return true;
         }
@@ -757,7 +757,7 @@ public partial class MainWindow
             // Capture is released after clearing the field, so any capture-lost handling triggered
             // by this call sees no active gesture.
             pointer?.Capture(null);
-            RedrawMeasurements(rebuildAutoMeasurementOverlays: true);
+            RedrawMeasurements(true);
             UpdateMeasurementStatus("DRAW added · use SEL, UNDO, DEL or CLEAR ALL to edit it.");
             e.Handled = true;
             return true;
@@ -769,7 +769,7 @@ public partial class MainWindow
             var pointer = _annotationCapturedPointer;
             _annotationCapturedPointer = null;
             pointer?.Capture(null);
-            RedrawMeasurements(rebuildAutoMeasurementOverlays: true);
+            RedrawMeasurements(true);
             UpdateMeasurementStatus("SEL: annotation moved.");
             e.Handled = true;
             return true;

@@ -7,15 +7,19 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using PelveNex.Core;
 using PelveNex.Models;
 
 namespace PelveNex.Views;
 
 public partial class MainWindow
 {
-    private void CancelActiveAnnotationPointer(bool commitDraw)
+    private void CancelActiveAnnotationPointer(bool commitDraw = false, bool restoreTextOriginal = false)
     {
+        // A drag cut short puts the annotation back where it stood before the drag.
+        if (restoreTextOriginal && _draggingAnnotation && _annotationBeforeDrag is not null &&
+            _selectedAnnotationIndex is int index && index >= 0 && index < _screenAnnotations.Count)
+            _screenAnnotations[index] = _annotationBeforeDrag;
+
         // Only a stroke with at least one point becomes an annotation; a single point is drawn as
         // a dot.
         if (commitDraw && _activeDrawPoints is { Count: > 0 })

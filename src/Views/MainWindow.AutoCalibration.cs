@@ -118,8 +118,8 @@ public partial class MainWindow
                 _isFrozen = true;
                 _frozenCaptureStoppedLiveStream = false;
             }
-            InvalidateAnalysisSource(retainCurrentResults: false);
-            RequestAnalysisRefresh(resetView: true);
+            InvalidateAnalysisSource();
+            RequestAnalysisRefresh(force: true);
             SetFreezeButtonState(true, false);
             SynchronizeInspectionWindow();
         }
@@ -510,7 +510,7 @@ public partial class MainWindow
                 : ".");
     }
 
-    private void CancelAutoCalibrationReview(bool resumeLive, bool updateStatus)
+    private void CancelAutoCalibrationReview(bool resumeLive = false, bool updateStatus = false)
     {
         // Incrementing the id orphans any scan still running in Task.Run: its result is discarded
         // and its finally block no longer clears the busy flag or refreshes the controls.
@@ -606,7 +606,7 @@ public partial class MainWindow
             _measurements[index] = CreateMeasurementItem(measurement.Tool, measurement.Points);
         }
 
-        RedrawMeasurements(refreshResults: true);
+        RedrawMeasurements(true);
     }
 
     private string FormatMeasuredLength(double pixels)

@@ -119,8 +119,8 @@ namespace PelveNex.Views
                     _frozenCaptureStoppedLiveStream = false;
                 }
 
-                InvalidateAnalysisSource(clearSelection: false);
-                RequestAnalysisRefresh(recomputeRulersAndAnalysis: true);
+                InvalidateAnalysisSource();
+                RequestAnalysisRefresh(force: true);
                 SetFreezeButtonState(true, false);
                 SynchronizeInspectionWindow("AUTO FRZ");
             }

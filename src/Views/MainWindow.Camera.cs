@@ -10,7 +10,6 @@ using Avalonia.Threading;
 using System;
 using System.Buffers;
 using System.Net.Http;
-using PelveNex.Controls;
 using PelveNex.Imaging;
 using PelveNex.Models;
 using PelveNex.Services;

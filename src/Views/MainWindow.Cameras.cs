@@ -150,7 +150,7 @@ public partial class MainWindow
             try { _measurementCursor.Dispose(); } catch { }
             try { _measurementCursorBitmap.Dispose(); } catch { }
             try { DisposeImageTools(); } catch { }
-            ResetCameraFramePipeline(releaseLatestAndFrozen: true);
+            ResetCameraFramePipeline(releaseBuffer: true);
             StatusMessageText.Text = shutdownWarnings.Count == 0
                 ? "Camera and controller released safely."
                 : "Shutdown completed with non-fatal warnings; all release steps were attempted.";
@@ -319,7 +319,7 @@ public partial class MainWindow
             // Calibration and measurements belonged to the loaded file's image and are cleared
             // before the live camera, with its own scale, returns.
             ResetCalibrationForSourceChange(false);
-            ClearMeasurements(preserveCalibration: false);
+            ClearMeasurements();
             ClearMeasurementUndoSnapshot();
 
             CameraPlaceholderPanel.IsVisible = true;

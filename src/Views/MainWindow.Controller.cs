@@ -33,7 +33,7 @@ public partial class MainWindow
         UsbResetButtonText.Text = "RESETTING";
         ConnectButton.IsEnabled = false;
         SetControlButtonsEnabled(false);
-        SetCameraControls(cameraRunning: true, cameraBusy: false);
+        SetCameraControls(true, false);
         SetControllerState("USB RESET", "#D17725");
         StatusMessageText.Text = "USB RESET 1/4 — stopping motor, LED keys, UVC and CP2102...";
 
@@ -112,8 +112,7 @@ public partial class MainWindow
             {
                 cameraReconnected = await RecoverCameraAfterControllerReconnectAsync(
                     "USB RESET",
-                    _windowLifetimeCancellation.Token,
-                    showFailureOnCameraError: true);
+                    _windowLifetimeCancellation.Token);
             }
 
             // Calibration is invalidated after every reset, even one that fails partway through,
@@ -141,7 +140,7 @@ public partial class MainWindow
             UsbResetButtonText.Text = "USB RESET";
             ConnectButton.IsEnabled = !_safeShutdownStarted;
             SetControlButtonsEnabled(_serial.IsControlReady);
-            SetCameraControls(cameraRunning: false, cameraBusy: IsAnyCameraRunning);
+            SetCameraControls(false, IsAnyCameraRunning);
             if (_serial.IsControlReady)
                 UpdateControllerBadge();
         }

@@ -20,10 +20,8 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using ZXing;
 using ZXing.QrCode;
-using PelveNex.Controls;
 using PelveNex.Imaging;
 using PelveNex.Models;
-using PelveNex.Rendering;
 using PelveNex.Services;
 
 namespace PelveNex.Views;

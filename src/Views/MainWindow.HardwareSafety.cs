@@ -78,7 +78,7 @@ namespace PelveNex.Views
                             Monitor.Exit(_cameraQueueGate);
                     }
 
-                    _performanceAnalyzer.SetQueueState(0, processingWorkerActive: true);
+                    _performanceAnalyzer.SetQueueState(0, workerActive: true);
                     // The frame slot and its monotonic timing identity are one state.
                     // Clearing first prevents a newly captured frame from receiving
                     // this processing worker's lifetime marks.
@@ -308,7 +308,7 @@ namespace PelveNex.Views
                 if (restartRequested)
                 {
                     _performanceAnalyzer.SetQueueState(
-                        1, processingWorkerActive: true);
+                        1, workerActive: true);
                     // Restart runs as a fresh task rather than looping in place, so this finally
                     // block completes and the worker-active flag stays true across the handoff.
                     // Only one worker is ever active.
@@ -317,7 +317,7 @@ namespace PelveNex.Views
                 else
                 {
                     _performanceAnalyzer.SetQueueState(
-                        0, processingWorkerActive: false);
+                        0, workerActive: false);
                 }
             }
         }
@@ -501,7 +501,7 @@ namespace PelveNex.Views
                     frameToDisplay,
                     width,
                     height,
-                    useLiveFrameCache: true);
+                    useUiBuffer: true);
 
             bool sourceSizeChanged =
                 _cameraBitmap is null ||
@@ -700,7 +700,7 @@ namespace PelveNex.Views
                 _lastCameraStatisticsDropped = _cameraFramesDropped;
             }
             _performanceAnalyzer.SetQueueState(
-                0, processingWorkerActive: false);
+                0, workerActive: false);
 
             if (releaseBuffer)
             {
@@ -805,7 +805,7 @@ namespace PelveNex.Views
                 _frozenCaptureStoppedLiveStream = false;
             }
             _preserveImageViewOnNextSourceSizeChange = false;
-            SetFreezeButtonState(false);
+            SetFreezeButtonState(false, false);
         }
 
         private void SetCameraControls(bool scanning, bool live)
@@ -849,7 +849,7 @@ namespace PelveNex.Views
         private async void OnWindowDeactivated(object? sender, EventArgs e)
         {
             EndImagePan();
-            EndCompareAlignmentDrag(suppressSelectionClick: true);
+            EndCompareAlignmentDrag();
 
             // The motor is stopped only when a focus direction is active; otherwise losing focus
             // just ends drags.

@@ -6,6 +6,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
+using PelveNex.Models;
 using PelveNex.Services;
 
 namespace PelveNex.Views;

@@ -99,7 +99,7 @@ public partial class MainWindow
             // The token only keeps the task from starting after the window closes; a decode
             // already running is not interrupted.
             var result = await Task.Run(
-                () => ViewRecognitionService.ReadBarcode(pixels, renderWidth, renderHeight),
+                () => ViewRecognitionService.ScanCodes(pixels, renderWidth, renderHeight),
                 _windowLifetimeCancellation.Token);
             result = MapBarcodeResultToSource(
                 result,

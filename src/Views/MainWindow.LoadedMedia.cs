@@ -75,7 +75,7 @@ public partial class MainWindow
             LoadedMediaTitleText.Text = "LOADED VIDEO • PLAYING";
             LoadedMediaDetailText.Text =
                 "PLAYING • use PAUSE or STOP • LIVE returns to the camera";
-            UpdateLoadedVideoTimeDisplay(_loadedMediaPosition, forceTextUpdate: true);
+            UpdateLoadedVideoTimeDisplay(_loadedMediaPosition, force: true);
             SetCaptureStatus(
                 "LOAD video — " + fileName + " — PLAYING at "
                 + FormatMediaDuration(_loadedMediaPosition));
@@ -163,7 +163,7 @@ public partial class MainWindow
             LoadedMediaTitleText.Text = "LOADED VIDEO • STOPPED";
             LoadedMediaDetailText.Text =
                 "At beginning • PLAY starts again • LIVE returns to the camera";
-            UpdateLoadedVideoTimeDisplay(TimeSpan.Zero, forceTextUpdate: true);
+            UpdateLoadedVideoTimeDisplay(TimeSpan.Zero, force: true);
             SetCaptureStatus("LOAD video — " + fileName + " — STOPPED at 00:00:00");
             StatusMessageText.Text =
                 "Loaded-video playback stopped at the beginning; press PLAY to restart.";

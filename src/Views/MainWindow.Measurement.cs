@@ -206,7 +206,7 @@ public partial class MainWindow
         _screenAnnotations.Clear();
         _selectedAnnotationIndex = null;
         SetAnnotationInputMode(AnnotationInputMode.None);
-        ExitMeasurementEditMode(commit: false);
+        ExitMeasurementEditMode(false);
         _measurementPreviewPoint = null;
         _lastFinishUndoCandidate = null;
 

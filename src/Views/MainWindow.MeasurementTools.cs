@@ -11,6 +11,7 @@ using Avalonia.Threading;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Path = System.IO.Path;
 using System.Linq;
 using PelveNex.Models;
 using PelveNex.Services;
@@ -229,7 +230,7 @@ namespace PelveNex.Views
                 _screenAnnotations.RemoveAt(selectedAnnotation);
                 _selectedAnnotationIndex = null;
                 UpdateMeasurementActionButtons();
-                RedrawMeasurements(forceRefresh: true);
+                RedrawMeasurements(true);
                 UpdateMeasurementStatus(
                     "DEL: selected " + annotationType +
                     " removed · UNDO restores it.");
@@ -256,7 +257,7 @@ namespace PelveNex.Views
             ReleaseMeasurementEditPointerCapture();
 
             UpdateMeasurementActionButtons();
-            RedrawMeasurements(forceRefresh: true);
+            RedrawMeasurements(true);
             UpdateMeasurementStatus(
                 "DELETE: selected " +
                 GetMeasurementToolName(removed.Tool) +
@@ -425,12 +426,12 @@ namespace PelveNex.Views
             CancelActiveAnnotationPointer(restoreTextOriginal: true);
             if (annotationPointerWasActive)
             {
-                RedrawMeasurements(forceRefresh: true);
+                RedrawMeasurements(true);
             }
             _measurementEditCapturedPointer = null;
             // Queued pointer updates are stopped, waiting for any one in progress. A late queued
             // edit therefore cannot move a point after the drag has ended.
-            StopMeasurementPointerUpdates(waitForCurrent: true);
+            StopMeasurementPointerUpdates(applyPending: false);
             if (_draggingMeasurementControlPointIndex == null)
             {
                 _measurementEditReceivedMove = false;
@@ -440,7 +441,7 @@ namespace PelveNex.Views
             _draggingMeasurementControlPointIndex = null;
             _measurementEditReceivedMove = false;
             MeasurementOverlay.Cursor = null;
-            RedrawMeasurements(forceRefresh: true);
+            RedrawMeasurements(true);
             UpdateMeasurementStatus("SELECT: control-point move ended.");
         }
         private void ReleaseMeasurementEditPointerCapture()
@@ -493,7 +494,7 @@ namespace PelveNex.Views
         {
             // Queued pointer updates are stopped first so that a pending edit cannot reapply a
             // change after the state has been restored.
-            StopMeasurementPointerUpdates(waitForCurrent: true);
+            StopMeasurementPointerUpdates(applyPending: false);
 
             bool hadEditDrag =
                 _draggingMeasurementControlPointIndex != null ||
@@ -521,7 +522,7 @@ namespace PelveNex.Views
                 _lastFinishUndoCandidate = null;
                 UpdateFinishMeasurementButton();
                 UpdateMeasurementActionButtons();
-                RedrawMeasurements(forceRefresh: true);
+                RedrawMeasurements(true);
                 UpdateMeasurementStatus(
                     "UNDO: last " +
                     GetMeasurementToolName(_activeMeasurementTool) +
@@ -574,7 +575,7 @@ namespace PelveNex.Views
                 RedrawCalibrationOverlay();
                 UpdateFinishMeasurementButton();
                 UpdateMeasurementActionButtons();
-                RedrawMeasurements(forceRefresh: true);
+                RedrawMeasurements(true);
                 UpdateMeasurementStatus(
                     "UNDO: the previous measurement state was restored.");
                 return;
@@ -591,7 +592,7 @@ namespace PelveNex.Views
                     _screenAnnotations.Count - 1);
                 _selectedAnnotationIndex = null;
                 UpdateMeasurementActionButtons();
-                RedrawMeasurements(forceRefresh: true);
+                RedrawMeasurements(true);
                 UpdateMeasurementStatus(
                     "UNDO: last " +
                     (removed is TextScreenAnnotation
@@ -613,7 +614,7 @@ namespace PelveNex.Views
                     _selectedMeasurementIndex = null;
                 }
                 UpdateMeasurementActionButtons();
-                RedrawMeasurements(forceRefresh: true);
+                RedrawMeasurements(true);
                 UpdateMeasurementStatus(
                     "UNDO: last " +
                     GetMeasurementToolName(removed.Tool) +
@@ -902,8 +903,8 @@ namespace PelveNex.Views
                         : null;
                 _calibrationOverlayMode =
                     data.MillimetresPerPixel.HasValue
-                        ? CalibrationOverlayMode.Calibrated
-                        : CalibrationOverlayMode.None;
+                        ? CalibrationOverlayMode.All
+                        : CalibrationOverlayMode.Off;
                 // Items are rebuilt from tool and points so that their derived values are
                 // recomputed with the calibration just loaded.
                 _measurements.AddRange(
@@ -926,7 +927,7 @@ namespace PelveNex.Views
                 RedrawCalibrationOverlay();
                 UpdateFinishMeasurementButton();
                 UpdateMeasurementActionButtons();
-                RedrawMeasurements(forceRefresh: true);
+                RedrawMeasurements(true);
 
                 // Skipped objects are the ones the reader rejected plus the ones that failed the
                 // geometry check here. Example: 2 rejected by the reader plus 10 read and 8 valid

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Media;
-using PelveNex.Cloud;
 using PelveNex.Models;
 using PelveNex.Services;
 

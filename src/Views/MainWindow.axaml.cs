@@ -10,9 +10,7 @@ using Avalonia.Rendering.Composition;
 using Avalonia.Media.Immutable;
 using Avalonia.Controls.Shapes;
 using Avalonia.Threading;
-using PelveNex.Core;
 using PelveNex.Imaging;
-using PelveNex.Imaging.Edf;
 using PelveNex.Models;
 using PelveNex.Services;
 using Path = System.IO.Path;
@@ -169,7 +167,7 @@ public partial class MainWindow : Window
     private bool _preserveImageViewOnNextSourceSizeChange;
     private int _frozenFrameWidth;
     private int _frozenFrameHeight;
-    private ImageProcessingMode _imageProcessingMode = ImageProcessingMode.ColorNormal;
+    private ImageProcessingMode _imageProcessingMode = ImageProcessingMode.Color;
     private int _latestCameraFrameWidth;
     private int _latestCameraFrameHeight;
     private long _latestCameraFrameReceivedAt;

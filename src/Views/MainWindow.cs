@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         // Stops any automatic focus run and the motor before clearing, so no frame arrives after
         // the state is reset.
         await StopAutomaticEdfAsync(showStatus: false);
-        ClearCompareState(renderLive: true);
+        ClearCompareState(render: true);
         ClearEdfState(renderOriginal: true);
         CloseAllWorkspacePanels();
         StatusMessageText.Text = "MULTI closed; COMPARE and EDOF state cleared.";
@@ -240,10 +240,10 @@ public partial class MainWindow : Window
                 await FuseHdrAsync();
                 break;
             case 5:
-                ShowStaticFusionSide(StaticFusionKind.Hdr, showHdr: true);
+                ShowStaticFusionSide(StaticFusionKind.Hdr, original: false);
                 break;
             case 6:
-                ShowStaticFusionSide(StaticFusionKind.Hdr, showHdr: false);
+                ShowStaticFusionSide(StaticFusionKind.Hdr, original: true);
                 break;
             case 7:
                 ClearStaticFusion(StaticFusionKind.Hdr, renderOriginal: true);

@@ -40,7 +40,7 @@ public sealed class RpiCameraServiceTests : IDisposable
         Assert.Equal(0, camera.Index);
         Assert.True(camera.IsImx415);
         Assert.Equal(
-            [new RpiCameraMode(1280, 720, 90), new RpiCameraMode(1920, 1080, 60), new RpiCameraMode(3840, 2160, 30)],
+            [new RpiCameraMode(640, 480, 120), new RpiCameraMode(1280, 720, 90), new RpiCameraMode(1920, 1080, 60), new RpiCameraMode(3840, 2160, 30)],
             camera.Modes);
     }
 
@@ -70,7 +70,7 @@ public sealed class RpiCameraServiceTests : IDisposable
     public async Task StillFrameIsCaptured()
     {
         var camera = await CameraAsync();
-        var (pixels, width, height) = await _service.CaptureStillFrameAsync(camera, camera.Modes[0], TestContext.Current.CancellationToken);
+        var (pixels, width, height) = await _service.CaptureStillFrameAsync(camera, camera.Modes[1], TestContext.Current.CancellationToken);
         Assert.Equal((1280, 720), (width, height));
         Assert.Equal(width * height * 4, pixels.Length);
         Assert.True(pixels.Where((_, i) => i % 4 != 3).Distinct().Count() > 8, "the still is a picture, not one colour");
@@ -92,7 +92,7 @@ public sealed class RpiCameraServiceTests : IDisposable
         _service.ApplyIqProfile(camera, requested);
         Assert.Equal(0.3, _service.ReadIqProfile(camera).Controls[CameraIqControlId.Brightness].CurrentValue, 6);
 
-        await _service.StartAsync(camera, camera.Modes[0], (_, _, _) => { }, TestContext.Current.CancellationToken);
+        await _service.StartAsync(camera, camera.Modes[1], (_, _, _) => { }, TestContext.Current.CancellationToken);
         await _service.StopAsync();
         string arguments = Assert.Single(File.ReadAllLines(log));
         Assert.Contains("--width 1280 --height 720 --framerate 90 --codec yuv420", arguments);
