@@ -17,7 +17,7 @@ public sealed class UvcCameraServiceTests : IDisposable
     {
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "uvc") + Path.PathSeparator + _path);
         // The picture source builds itself on first use; that must not eat the service's start timeout.
-        using var scene = Process.Start(Path.Combine(Stubs, "scene", "scene"), "2 2 1 1");
+        using var scene = Process.Start(new ProcessStartInfo(Path.Combine(Stubs, "scene", "scene"), "2 2 1 1") { RedirectStandardOutput = true })!;
         scene.WaitForExit(TimeSpan.FromMinutes(3));
     }
 
