@@ -16,21 +16,28 @@ public delegate Task<ResolutionBenchmarkResult> ResolutionBenchmarkCaseDelegate(
     CancellationToken cancellationToken);
 
 /// <summary>
-/// Builds the result of a benchmark case whose resolution switch completed: the case passes unless
-/// an LED phase ran without a valid sample. The actual-capture text is kept as the result's note
-/// only when the case failed, since the result has no other text field.
+/// Builds the result of a benchmark case whose resolution switch completed from its measured
+/// interval and its LED phase: the case passes when the measurement did and an LED phase that ran
+/// gave a valid sample. The actual-capture text is kept as the result's note only when the case
+/// failed, since the result has no other text field.
 /// </summary>
 public static class ResolutionBenchmarkCaseOutcome
 {
-    public static ResolutionBenchmarkResult Completed(string actual, LedLagTestResult? ledResult)
+    public static ResolutionBenchmarkResult Completed(
+        string actual,
+        LedLagTestResult? ledResult,
+        ResolutionBenchmarkResult? measured = null)
     {
-        var succeeded = ledResult is null || ledResult.Statistics.ValidSamples > 0;
-        return new ResolutionBenchmarkResult
+        var result = measured ?? new ResolutionBenchmarkResult { Succeeded = true };
+        var succeeded = result.Succeeded && (ledResult is null || ledResult.Statistics.ValidSamples > 0);
+        return result with
         {
             Succeeded = succeeded,
-            Camera = ledResult?.Camera ?? new CameraPipelineDescriptor(),
-            EndToEndLedLag = ledResult?.Statistics ?? new LedLagStatistics(),
-            Error = succeeded ? null : actual + (ledResult?.Error is { } error ? "; " + error : string.Empty)
+            Camera = measured?.Camera ?? ledResult?.Camera ?? new CameraPipelineDescriptor(),
+            EndToEndLedLag = ledResult?.Statistics ?? result.EndToEndLedLag,
+            Error = succeeded
+                ? result.Error
+                : string.Join("; ", new[] { actual, result.Error, ledResult?.Error }.Where(text => !string.IsNullOrEmpty(text)))
         };
     }
 }

@@ -438,6 +438,10 @@ namespace PelveNex.Views
                             }
                             _liveCameraSignature = GetCameraDescriptorKey(
                                 _host.GetEngineeringCameraDescriptor());
+                            // Warm-up, then the measured interval of this case: frame rates, drops,
+                            // stage times and system load (its LED phase is the one below).
+                            var measured = await RunResolutionBenchmarkCaseAsync(
+                                benchmarkCase, targetsByCase, cases, new BenchmarkLedContext(), stoppingToken);
                             LedLagTestResult? ledResult = null;
                             // Each case starts from the shared N/A detail and replaces it only
                             // when an LED test runs.
@@ -476,7 +480,8 @@ namespace PelveNex.Views
                                 : $"{actual}; {ledDetail}";
                             return ResolutionBenchmarkCaseOutcome.Completed(
                                 actual,
-                                ledResult);
+                                ledResult,
+                                measured);
                         },
                         cancellationToken);
                     lock (_resultsGate)

@@ -442,6 +442,9 @@ namespace PelveNex.Views
                 {
                     return;
                 }
+                // The outline is drawn from the stored result, as after ReadCodeFromImageAsync.
+                _barcodeResult = result;
+                _recognizedText = null;
                 ShowBarcodeResult(result);
             }
             catch (OperationCanceledException)

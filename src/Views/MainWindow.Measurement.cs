@@ -441,6 +441,17 @@ public partial class MainWindow
         RedrawMeasurements();
     }
 
+    /// <summary>
+    /// Ends a DRAW stroke, an annotation drag or a pending long press on release. A queued
+    /// control-point move is applied first; the capture loss that follows the release ends the drag.
+    /// </summary>
+    private async void OnMeasurementPointerReleased(object? sender, PointerReleasedEventArgs e)
+    {
+        StopMeasurementPointerUpdates(applyPending: true);
+        if (!CompleteAnnotationPointer(e))
+            await CompleteMeasurementLongPressAsync(e);
+    }
+
     private void OnMeasurementPointerMoved(object? sender, PointerEventArgs e)
     {
         var profileStarted = PerformanceProfiler.StartTimestamp();

@@ -12,7 +12,8 @@ public partial class MainWindow : Window
 
     private enum ImageMenuCategory { Color, Gray, Edge, Map, Fx, Roi, Overlay, Pip, Qr, Text, Analyze }
 
-    private enum PipDisplayMode { Hidden, Fixed, LargeToSmall, SmallSelect, SmallToLarge }
+    /// <summary>Hidden, Fixed and SmallSelect name the S→L magnifier too: it opens in S→L, locks and takes clicks there.</summary>
+    private enum PipDisplayMode { SmallToLarge, LargeToSmall, Hidden = SmallToLarge, Fixed = SmallToLarge, SmallSelect = SmallToLarge }
 
     private enum MeasurementPointerUpdateKind { None, Preview, Edit }
 

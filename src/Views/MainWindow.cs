@@ -240,10 +240,10 @@ public partial class MainWindow : Window
                 await FuseHdrAsync();
                 break;
             case 5:
-                ShowStaticFusionSide(StaticFusionKind.Hdr, original: false);
+                ShowStaticFusionSide(StaticFusionKind.Hdr, original: true);
                 break;
             case 6:
-                ShowStaticFusionSide(StaticFusionKind.Hdr, original: true);
+                ShowStaticFusionSide(StaticFusionKind.Hdr, original: false);
                 break;
             case 7:
                 ClearStaticFusion(StaticFusionKind.Hdr, renderOriginal: true);

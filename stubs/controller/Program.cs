@@ -5,6 +5,8 @@
 // steps, assigned targets, a hardware autofocus that ends at UMVIEWER_STUB_SHARP_FOCUS (default 30000),
 // LED level, ramps and mode, motor initialization and then Remote Mode. Focus and LED go to the state
 // file UMVIEWER_STUB_STATE (default /tmp/pelvenex-stub/controller.state) for the camera stand-ins.
+// Its serial number names the UM22 model, the one with LED modes, but does not start with "UM",
+// so the program treats it as an unverified microscope.
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -208,7 +210,7 @@ sealed class Device(int sharp, string statePath)
         var atEnd = (_drive < 0 && position == 0) || (_drive > 0 && position == Max);
         var motor = !_initialized ? 1 : _autofocus ? 3 : _target is not null ? 2 : _drive != 0 && !atEnd ? 1 : 0;
         var bits = (_initialized ? 0x01 : 0) | (led == 0 ? 0x02 : 0) | (_autofocus ? 0x04 : 0) | (_remote ? 0x08 : 0);
-        return $"OK sn=PX22-STUB-0001 st={bits} motor={motor} af={(_autofocus ? 1 : 0)} pos={position} max={Max} " +
+        return $"OK sn=PX-UM22-STUB-0001 st={bits} motor={motor} af={(_autofocus ? 1 : 0)} pos={position} max={Max} " +
                $"led={led} ledmax=255 ledmode={_mode} lens=1 mag=10 afarea=3 fw=01.02.0A";
     }
 
