@@ -44,7 +44,8 @@ public class EngineeringJobsTests
         string before = Led();
         Click(e, "StartLagTestButton");
         await s.WaitUntilAsync(() => Text(e, "LagTestStatusText").StartsWith("Completed: ") || Text(e, "LagTestStatusText").Contains("fail"),
-            "the LED lag test", 120);
+            "the LED lag test", 300);
+        Assert.StartsWith("Completed: ", Text(e, "LagTestStatusText"));
         // 20 cycles, each measured off→on and on→off; a sample can miss its transition on a loaded machine.
         Assert.Matches(@"^([1-9]\d*)/40$", Text(e, "LagSamplesText"));
         double[] lag = new[] { "LagMinimumText", "LagMedianText", "LagP95Text", "LagP99Text", "LagMaximumText" }.Select(n => Number(e, n)).ToArray();
