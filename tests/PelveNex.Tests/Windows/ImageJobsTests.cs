@@ -9,6 +9,7 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using SkiaSharp;
 using ZXing;
@@ -126,6 +127,11 @@ public class ImageJobsTests
         Assert.Contains("QR: https://pelvenex.example/qr", result);
         Assert.Contains("CODE 128: PNX-12345", result);
         Assert.True(s.Control<Button>("RecognitionOpenUrlButton").IsVisible);
+        // The result stays readable where the user selects in it: its text against the box as rendered.
+        var box = s.Control<TextBox>("RecognitionResultText");
+        box.Focus();
+        var text = ((ISolidColorBrush)box.Foreground!).Color;
+        Assert.True(Math.Abs((text.R + text.G + text.B) / 3 - RenderedBackground(s, box)) > 100, "the result text does not stand out from its box");
         Assert.Equal(["QR", "CODE 128"], s.Control<Canvas>("RecognitionOverlay").Children.OfType<TextBlock>().Select(label => label.Text));
 
         s.Click("QrDrawBoxButton");
@@ -246,6 +252,22 @@ public class ImageJobsTests
     private static void ClickContent(StandInWindow s, string panel, string content) =>
         s.Control<Control>(panel).GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == content
             || b.GetLogicalDescendants().OfType<TextBlock>().Any(label => label.Text == content)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>The commonest brightness (0..255) over the control as the window renders it: its background.</summary>
+    private static int RenderedBackground(StandInWindow s, Control control)
+    {
+        using var stream = new MemoryStream();
+        using (var frame = s.Window.CaptureRenderedFrame()!) frame.Save(stream);
+        stream.Position = 0;
+        using var rendered = SKBitmap.Decode(stream);
+        var at = control.TranslatePoint(default, s.Window)!.Value;
+        return (from x in Enumerable.Range((int)at.X, (int)control.Bounds.Width)
+                from y in Enumerable.Range((int)at.Y, (int)control.Bounds.Height)
+                let pixel = rendered.GetPixel(x, y)
+                group pixel by (pixel.Red + pixel.Green + pixel.Blue) / 3 into level
+                orderby level.Count() descending
+                select level.Key).First();
+    }
 
     private static void ClickImage(StandInWindow s, double x, double y) => Drag(s, At(s, x, y), At(s, x, y));
 
