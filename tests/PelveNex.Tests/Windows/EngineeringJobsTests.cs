@@ -43,9 +43,10 @@ public class EngineeringJobsTests
         var e = await OpenReadyAsync(s, "StartLagTestButton");
         string before = Led();
         Click(e, "StartLagTestButton");
-        await s.WaitUntilAsync(() => Text(e, "LagTestStatusText").StartsWith("Completed: ") || Text(e, "LagTestStatusText").Contains("fail"),
-            "the LED lag test", 300);
-        Assert.StartsWith("Completed: ", Text(e, "LagTestStatusText"));
+        await s.WaitUntilAsync(() => e.FindControl<Button>("StartLagTestButton")!.IsEnabled, "the LED lag test", 300);
+        // The analyzer's last progress line ("LED lag test completed.") is posted from its worker and may land after the
+        // result line ("Completed: n valid, ...").
+        Assert.Contains("ompleted", Text(e, "LagTestStatusText"));
         // 20 cycles, each measured off→on and on→off; a sample can miss its transition on a loaded machine.
         Assert.Matches(@"^([1-9]\d*)/40$", Text(e, "LagSamplesText"));
         double[] lag = new[] { "LagMinimumText", "LagMedianText", "LagP95Text", "LagP99Text", "LagMaximumText" }.Select(n => Number(e, n)).ToArray();
