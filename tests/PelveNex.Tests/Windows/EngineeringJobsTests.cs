@@ -46,7 +46,7 @@ public class EngineeringJobsTests
         await s.WaitUntilAsync(() => e.FindControl<Button>("StartLagTestButton")!.IsEnabled, "the LED lag test", 300);
         // The analyzer's last progress line ("LED lag test completed.") is posted from its worker and may land after the
         // result line ("Completed: n valid, ...").
-        Assert.Contains("ompleted", Text(e, "LagTestStatusText"));
+        Assert.Matches(@"^(Completed: \d+ valid, \d+ invalid sample\(s\)\.|LED lag test completed\.)$", Text(e, "LagTestStatusText"));
         // 20 cycles, each measured off→on and on→off; a sample can miss its transition on a loaded machine.
         Assert.Matches(@"^([1-9]\d*)/40$", Text(e, "LagSamplesText"));
         double[] lag = new[] { "LagMinimumText", "LagMedianText", "LagP95Text", "LagP99Text", "LagMaximumText" }.Select(n => Number(e, n)).ToArray();
