@@ -177,9 +177,13 @@ namespace PelveNex.Views
                     {
                         LagTestStatusText.Text =
                             $"Switching to {selectedOption.DisplayName}...";
-                        await _host.SwitchEngineeringResolutionAsync(
+                        if (!await _host.SwitchEngineeringResolutionAsync(
                             selectedOption,
-                            cancellationToken);
+                            cancellationToken))
+                        {
+                            throw new InvalidOperationException(
+                                $"{selectedOption.DisplayName} is not supported by the camera.");
+                        }
                     }
 
                     // The LED state is read only after any resolution switch. If the switch
