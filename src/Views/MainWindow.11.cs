@@ -705,7 +705,7 @@ public partial class MainWindow : Window
         double sweepRadians)
     {
         var count = Math.Clamp((int)Math.Ceiling(Math.Abs(sweepRadians) * 18d),
-            MaximumEdfFrames,
+            1,
             120);
         var samples = new ImageCoordinate[count + 1];
         for (var index = 0; index <= count; index++)
