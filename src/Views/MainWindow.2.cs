@@ -137,8 +137,8 @@ public partial class MainWindow : Window
         // Picks a 1-2-5 grid spacing near 110 screen pixels. For example, 0.01 mm per screen pixel
         // gives a raw 1.1 mm, which becomes a 2 mm step.
         double minorStep = GetNiceReticleStep(unitsPerScreenPixel * 110.0);
-        // Keeps the minor spacing between 32 and 180 screen pixels, so the caption value can
-        // disagree with the drawn spacing when the clamp applies.
+        // Keeps the minor spacing between 32 and 180 screen pixels; the caption reports the
+        // spacing actually drawn when the clamp applies.
         double minorStepScreen = Math.Clamp(minorStep / unitsPerScreenPixel, 32.0, 180.0);
         // Lines are drawn at a fifth of the minor spacing, never closer than 8 pixels, so every
         // fifth drawn line is the emphasised one matching the captioned step.
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
         double centreY = height / 2.0;
         DrawGridAxis(centreX, width, height, majorStep, vertical: true);
         DrawGridAxis(centreY, width, height, majorStep, vertical: false);
-        AddOverlayCaption($"Grid {FormatOverlayValue(minorStep)} mm", 18, Math.Max(10, height - 112), "#D9B35A");
+        AddOverlayCaption($"Grid {FormatOverlayValue(minorStepScreen * unitsPerScreenPixel)} mm", 18, Math.Max(10, height - 112), "#D9B35A");
     }
 
     private void DrawGridAxis(double centre, double width, double height, double step, bool vertical)

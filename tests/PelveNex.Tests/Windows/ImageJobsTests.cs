@@ -67,6 +67,16 @@ public class ImageJobsTests
         using var pattern = Pattern();
         await LoadAsync(s, pattern, "pattern.png");
         byte[] colour = Shown(s);
+
+        // At 0.01 mm per screen pixel the 2 mm grid step (200 px) is drawn at the 180 px limit, and the caption names that spacing.
+        var scale = typeof(PelveNex.Views.MainWindow).GetField("_millimetresPerPixel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        scale.SetValue(s.Window, 0.01 * ((MatrixTransform)s.Control<Image>("CameraPreviewImage").RenderTransform!).Matrix.M11); // as MAN CAL would
+        for (int click = 0; click < 3; click++) s.Click("TopOverlayButton");
+        Assert.Equal("Overlay GRID.", s.Text("StatusMessageText"));
+        Assert.Contains("Grid 1.8 mm", s.Control<Canvas>("CalibrationOverlay").Children.OfType<Border>().Select(caption => (caption.Child as TextBlock)?.Text));
+        s.Click("TopOverlayButton"); s.Click("TopOverlayButton");
+        scale.SetValue(s.Window, null);
+
         s.Click("ImageMainButton"); s.Click("FxCategoryButton"); s.Click("InvertModeButton");
         s.Click("RoiCategoryButton");
         foreach (var (button, size) in new[] { ("Roi200Button", 200), ("Roi400Button", 400), ("Roi800Button", 600) })
