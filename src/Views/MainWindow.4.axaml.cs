@@ -155,7 +155,7 @@ public partial class MainWindow
         // call.
         if (framebuffer.RowBytes == destinationRowBytes)
         {
-            Marshal.Copy(pixels, 0, framebuffer.Address, pixels.Length);
+            Marshal.Copy(pixels, 0, framebuffer.Address, checked(destinationRowBytes * height));
         }
         else
         {
