@@ -188,7 +188,7 @@ public partial class MainWindow : Window
             do
             {
                 await Task.Delay(
-                    VerifiedUmUvcDiscoveryAttempts,
+                    45,
                     cancellationToken);
 
                 (int status, int motor, int activityPosition) =
@@ -436,7 +436,7 @@ public partial class MainWindow : Window
                 return sample;
             }
 
-            await Task.Delay(MaximumEdfFrames, cancellationToken);
+            await Task.Delay(45, cancellationToken);
         }
 
         throw new TimeoutException(
