@@ -912,6 +912,16 @@ namespace PelveNex.Views
                     await _serial.StartZPlusAsync();
                 else
                     await _serial.StartZMinusAsync();
+                if (isPlus ? !_zPlusActive : !_zMinusActive)
+                {
+                    // The button was released while the start command was pending,
+                    // so the motor is stopped again and no poll is created.
+                    if (isPlus)
+                        await _serial.ReleaseZPlusAsync();
+                    else
+                        await _serial.ReleaseZMinusAsync();
+                    return;
+                }
                 StatusMessageText.Text = isPlus
                     ? "Z+ motor running — release to stop"
                     : "Z− motor running — release to stop";
