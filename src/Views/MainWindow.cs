@@ -295,13 +295,15 @@ public partial class MainWindow : Window
         AipFeatureStatusText.Text = "HDR FUSING · please wait";
         try
         {
+            int width = _hdrWidth, height = _hdrHeight;
             byte[] fused = await Task.Run(
-                () => Services.MultiFrameFusionService.FuseHdr(frames, _hdrWidth, _hdrHeight),
+                () => Services.MultiFrameFusionService.FuseHdr(frames, width, height),
                 _windowLifetimeCancellation.Token);
-            // Side A of the result shows the NORMAL frame, or the DARK frame if NORMAL is missing.
-            // Because FUSE only gets here with all three frames set, slot 1 is normally used.
-            SetStaticFusionResult(StaticFusionKind.Hdr, _hdrFrames[1] ?? _hdrFrames[0]!, fused,
-                _hdrWidth, _hdrHeight);
+            // The result is dropped if the bracket was cleared or replaced while fusing.
+            if (!ReferenceEquals(_hdrFrames[1], frames[1])) return;
+            // Side A of the result shows the NORMAL frame, which is slot 1 of the bracket.
+            SetStaticFusionResult(StaticFusionKind.Hdr, frames[1], fused,
+                width, height);
             AipFeatureStatusText.Text = "HDR READY · B: HDR displayed";
             StatusMessageText.Text = "AIP > HDR: three-frame fusion completed.";
         }
@@ -498,12 +500,13 @@ public partial class MainWindow : Window
         var frames = _edfFrames.ToArray();
         try
         {
+            int width = _edfWidth, height = _edfHeight;
             byte[] fused = await Task.Run(
-                () => Services.MultiFrameFusionService.FuseEdf(frames, _edfWidth, _edfHeight),
+                () => Services.MultiFrameFusionService.FuseEdf(frames, width, height),
                 _windowLifetimeCancellation.Token);
             // Side A shows the middle frame of the stack. With 5 frames that is index 2.
             SetStaticFusionResult(StaticFusionKind.Edf, frames[frames.Length / 2], fused,
-                _edfWidth, _edfHeight);
+                width, height);
             MultiFeatureStatusText.Text = $"EDOF READY · {_edfFrames.Count} FRAMES · B RESULT";
             StatusMessageText.Text = "MULTI > EDOF: focus stack completed.";
         }

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using Avalonia.Controls;
 using Avalonia.Dialogs.Internal;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
 using PelveNex.Services;
@@ -62,6 +63,15 @@ public class AipMultiJobsTests
         await Task.Delay(500);
         Assert.True(Difference(Shown(s), fused) < 1);
         Assert.Equal("HDR result active", s.Text("AipStatusText"));
+
+        // CLOSE while a fusion runs clears the bracket, and the fusion that ends after it leaves no result.
+        s.Click("AipOption4Button");
+        s.Control<Control>("AipHomePanel").GetLogicalDescendants().OfType<Button>()
+            .Single(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(label => label.Text == "CLOSE"))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var processing = typeof(MainWindow).GetField("_hdrProcessing", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await s.WaitUntilAsync(() => !(bool)processing.GetValue(s.Window)!, "the fusion");
+        Assert.Equal("No AIP effect active", s.Text("AipStatusText"));
     }
 
     [AvaloniaFact]
