@@ -1,11 +1,11 @@
 // Kept out of the build (src/PelveNex.csproj removes Views/Legacy/**). These are the REC, LOAD and
-// PLAY handlers of MainWindow.8.cs as they stood in the first commit, moved here unchanged. They call
+// PLAY handlers of MainWindow.MediaAndRecording.cs as they stood in the first commit, moved here unchanged. They call
 // an older generation of the recording and loaded-media services (VideoRecordingService.StartAsync/
 // Width/Height/CancelAsync, VideoRecordingResult.Success/Message, a media materializer,
 // ImageProcessingService.ToDisplayFrameAsync, LoadedMediaService.StartPlaybackAsync/PreviewMode) and
 // members that exist nowhere in this code. The buttons use OnCaptureRecClicked and
-// OnCaptureLoadClicked (MainWindow.9.axaml.cs) and TogglePlayLoadedVideo (MainWindow.LoadedMedia.cs).
-// StopVideoRecordingAsync is here as it stood too; MainWindow.8.cs holds it mended to the current
+// OnCaptureLoadClicked (MainWindow.CaptureLoadAndRec.cs) and TogglePlayLoadedVideo (MainWindow.LoadedMedia.cs).
+// StopVideoRecordingAsync is here as it stood too; MainWindow.MediaAndRecording.cs holds it mended to the current
 // recorder, without the observation hand-over of that older generation. ReturnToLiveFromLoadedMediaAsync
 // called StartLiveAsync of that generation; its callers now use CloseLoadedMediaAsync (MainWindow.Cameras.cs).
 using Avalonia;
