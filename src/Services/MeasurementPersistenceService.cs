@@ -562,7 +562,7 @@ public static class MeasurementPersistenceService
                         cursor = childEnd;
                     }
 
-                    add3d(polylineLayer, closed, vertices, ReadPositiveNumber(pairs, index + 1, polylineEnd, 1040));
+                    addPolyline(polylineLayer, closed, vertices, ReadPositiveNumber(pairs, index + 1, polylineEnd, 1040));
                     // The main loop resumes after the vertices, so VERTEX and SEQEND entities are
                     // not seen again at top level.
                     index = cursor;
@@ -571,7 +571,7 @@ public static class MeasurementPersistenceService
                     var lwPolylineEnd = FindNextEntity(pairs, index + 1);
                     var lwLayer = ReadValue(pairs, index + 1, lwPolylineEnd, 8) ?? string.Empty;
                     var lwFlags = ReadInteger(pairs, index + 1, lwPolylineEnd, 70) ?? 0;
-                    add3d(
+                    addPolyline(
                         lwLayer,
                         (lwFlags & 1) != 0,
                         ReadLightweightVertices(pairs, index + 1, lwPolylineEnd),
@@ -600,7 +600,7 @@ public static class MeasurementPersistenceService
             imported.Add(new MeasurementItem(tool, [.. points], string.Empty));
         }
 
-        void add3d(string layer, bool closed, IReadOnlyList<ImageCoordinate> vertices, double? annotationStrokeWidth)
+        void addPolyline(string layer, bool closed, IReadOnlyList<ImageCoordinate> vertices, double? annotationStrokeWidth)
         {
             var converted = vertices.Select(cadToInternal).ToArray();
             if (IsLayer(layer, DrawLayer))

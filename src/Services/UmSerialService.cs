@@ -186,14 +186,14 @@ public sealed class UmSerialService
 
     public async Task<UmControllerStatus> ReadFullStatusAsync(CancellationToken cancellationToken = default)
     {
-        var f = await SendAsync("STATUS", cancellationToken);
-        var serial = f.GetValueOrDefault("sn", string.Empty);
-        var fw = f.GetValueOrDefault("fw", "0.0.0").Split('.');
+        var fields = await SendAsync("STATUS", cancellationToken);
+        var serial = fields.GetValueOrDefault("sn", string.Empty);
+        var fw = fields.GetValueOrDefault("fw", "0.0.0").Split('.');
         return new UmControllerStatus(
             _portName ?? string.Empty, serial, UmControllerStatus.ResolveModel(serial),
-            Int(f, "st") ?? 0, Int(f, "motor") ?? 0, Int(f, "af") ?? 0, Int(f, "pos") ?? 0,
-            Int(f, "led") ?? 0, Int(f, "ledmax") ?? 0, Int(f, "ledmode"), Int(f, "lens"), Int(f, "mag"),
-            Int(f, "afarea") ?? 0, Hex(fw, 0), Hex(fw, 1), Hex(fw, 2));
+            Int(fields, "st") ?? 0, Int(fields, "motor") ?? 0, Int(fields, "af") ?? 0, Int(fields, "pos") ?? 0,
+            Int(fields, "led") ?? 0, Int(fields, "ledmax") ?? 0, Int(fields, "ledmode"), Int(fields, "lens"), Int(fields, "mag"),
+            Int(fields, "afarea") ?? 0, Hex(fw, 0), Hex(fw, 1), Hex(fw, 2));
     }
 
     public async Task<int> ReadFocusPositionAsync(CancellationToken cancellationToken = default) =>

@@ -622,10 +622,10 @@ public partial class MainWindow
                     measurement.Points[1],
                     measurement.Points[2],
                     out var centre,
+                    out var radiusImage,
                     out var startAngle,
-                    out var endAngle,
-                    out var radiusImage) =>
-                sampledHit(SampleArc(centre, startAngle, endAngle, radiusImage)
+                    out var sweep) =>
+                sampledHit(SampleArc(centre, radiusImage, startAngle, sweep)
                     .Select(toDisplay)
                     .ToArray()),
             MeasurementTool.Polygon => polylineHit(true),

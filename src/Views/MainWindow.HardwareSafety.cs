@@ -513,14 +513,14 @@ namespace PelveNex.Views
                 preserveImageView || _preserveImageViewOnNextSourceSizeChange;
             _preserveImageViewOnNextSourceSizeChange = false;
             bool restoreView = false;
-            double savedScale = 0, savedOffsetX = 0, savedOffsetY = 0;
+            double savedZoom = 0, savedCenterX = 0, savedCenterY = 0;
             // The view is captured before the bitmap is replaced, because the new source size
             // changes how the scale and offsets are interpreted.
             if (sourceSizeChanged && preserveView)
                 restoreView = TryCaptureImageView(
-                    out savedScale,
-                    out savedOffsetX,
-                    out savedOffsetY);
+                    out savedZoom,
+                    out savedCenterX,
+                    out savedCenterY);
 
             if (sourceSizeChanged)
             {
@@ -544,7 +544,7 @@ namespace PelveNex.Views
                         EnsureAnalysisRoiInitialized(kind);
                 }
                 if (restoreView)
-                    RestoreImageView(savedScale, savedOffsetX, savedOffsetY);
+                    RestoreImageView(savedZoom, savedCenterX, savedCenterY);
                 else
                     FitImageToViewport();
                 SetZoomControlsAvailable(true);

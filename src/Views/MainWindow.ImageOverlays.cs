@@ -26,7 +26,7 @@ public partial class MainWindow
                 out var sourceWidth,
                 out var sourceHeight,
                 out var sourceRegion,
-                out var imageSource))
+                out var areaLabel))
         {
             StatusMessageText.Text = "TEXT READ is available after an image is displayed.";
             return;
@@ -34,8 +34,8 @@ public partial class MainWindow
 
         TextReadButton.IsEnabled = false;
         // The button stays disabled until the read ends, so only one text read runs at a time.
-        TextMenuStatusText.Text = "Reading original Color frame · " + imageSource + "...";
-        StatusMessageText.Text = "IMAGE: OCR text recognition · " + imageSource + "...";
+        TextMenuStatusText.Text = "Reading original Color frame · " + areaLabel + "...";
+        StatusMessageText.Text = "IMAGE: OCR text recognition · " + areaLabel + "...";
 
         try
         {
@@ -51,7 +51,7 @@ public partial class MainWindow
             _recognitionResultIsBarcode = false;
             RecognitionOverlay.Children.Clear();
             RecognitionResultPanel.IsVisible = true;
-            RecognitionResultTitle.Text = "TEXT OCR · " + imageSource;
+            RecognitionResultTitle.Text = "TEXT OCR · " + areaLabel;
             RecognitionResultText.Text = string.IsNullOrWhiteSpace(result.Text)
                 ? result.Message
                 : result.Text;
@@ -59,7 +59,7 @@ public partial class MainWindow
             // Saving and URL extraction are only meaningful when OCR returned non-blank text.
             RecognitionSaveButton.IsEnabled = !string.IsNullOrWhiteSpace(result.Text);
             SetRecognitionUrl(ViewRecognitionService.ExtractFirstHttpUrl(result.Text));
-            TextMenuStatusText.Text = result.Message + " · " + imageSource;
+            TextMenuStatusText.Text = result.Message + " · " + areaLabel;
             StatusMessageText.Text = "IMAGE: " + TextMenuStatusText.Text;
         }
         catch (OperationCanceledException)
@@ -84,15 +84,15 @@ public partial class MainWindow
                 out var sourceWidth,
                 out var sourceHeight,
                 out var sourceRegion,
-                out var imageSource))
+                out var areaLabel))
         {
             StatusMessageText.Text = "QR READ is available after an image is displayed.";
             return;
         }
 
         QrReadButton.IsEnabled = false;
-        QrMenuStatusText.Text = "Scanning original Color frame · " + imageSource + "...";
-        StatusMessageText.Text = "IMAGE: scanning QR code / barcode · " + imageSource + "...";
+        QrMenuStatusText.Text = "Scanning original Color frame · " + areaLabel + "...";
+        StatusMessageText.Text = "IMAGE: scanning QR code / barcode · " + areaLabel + "...";
 
         try
         {
@@ -106,7 +106,7 @@ public partial class MainWindow
                 sourceWidth,
                 sourceHeight,
                 sourceRegion,
-                imageSource);
+                areaLabel);
             // A barcode result clears the OCR text, so only one kind of result is active at a
             // time.
             _barcodeResult = result;
