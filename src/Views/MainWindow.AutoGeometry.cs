@@ -320,7 +320,7 @@ public partial class MainWindow
         // clearing them first would lose the result.
         ClearAutoGeometrySession(true);
         CloseAllWorkspacePanels();
-        ((Visual)MeasurementToolsPanel).IsVisible = true;
+        MeasurementToolsPanel.IsVisible = true;
         SetMainPanelButtonState(MeasureMainButton, true);
         SetMeasurementTool(measurementTool);
         UpdateMeasurementStatus(item.ResultText);
