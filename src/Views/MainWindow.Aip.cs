@@ -432,7 +432,7 @@ public partial class MainWindow
         _edfPositionB = multi.EdfPositionB is >= 0 and <= FullRangeAfMaximumPosition
             ? multi.EdfPositionB
             : null;
-        _edfAutomaticFrameCount = Math.Clamp(multi.EdfFrameCount, 3, MaximumEdfFrames);
+        _edfAutomaticFrameCount = Math.Clamp(multi.EdfFrameCount, MinimumAutomaticEdfFrames, MaximumEdfFrames);
         // NaN or infinite values from the file would break layout math, so they are replaced with
         // neutral defaults.
         _compareReferenceOpacity = double.IsFinite(multi.CompareReferenceOpacity)

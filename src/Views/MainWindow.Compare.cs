@@ -109,7 +109,7 @@ public partial class MainWindow : Window
                 live,
                 width,
                 height,
-                64,
+                CompareMaximumAlignmentOffset,
                 cancellationToken), cancellationToken);
             // Offsets and mode are written under the compare state lock because the render worker
             // and the camera path read them from other threads.

@@ -227,7 +227,7 @@ public partial class MainWindow : Window
             noProgressCount =
                 progressed ? 0 : noProgressCount + 1;
 
-            if (noProgressCount >= 8)
+            if (noProgressCount >= FullRangeAfSlowStepNoProgressLimit)
                 throw new IOException(
                     $"slow focus step did not move from {position} " +
                     $"toward target {target}");

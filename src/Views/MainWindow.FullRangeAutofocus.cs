@@ -250,8 +250,8 @@ public partial class MainWindow : Window
         ApplyFullRangeAfPosition(originalPosition);
         TraceFullRangeAf(
             $"START original={originalPosition} travelMaximum={travelMaximum} " +
-            $"coarseSpacing={100} " +
-            $"fineHalfRange={100} " +
+            $"coarseSpacing={FullRangeAfCoarseSampleSpacing} " +
+            $"fineHalfRange={FullRangeAfSecondPassHalfRange} " +
             $"fineStep={FullRangeAfSecondPassSampleSpacing}");
 
         SetFullRangeAfStage("1/5 TO 0");
@@ -300,8 +300,6 @@ public partial class MainWindow : Window
                 $"continuous coarse scan stopped at {coarseFinalPosition}, before maximum {travelMaximum}");
         }
 
-
-        const int coarseHalfRange = 100;
         // A peak needs at least two distinct positions to compare. Take(2) stops the distinct
         // count early.
         if (coarseSamples
@@ -338,10 +336,10 @@ public partial class MainWindow : Window
 
         // First fine scan: exactly the peak position ±100, sampled every 10
         // steps.
-        var fineStart = Math.Max(0, coarsePeak.Position - coarseHalfRange);
+        var fineStart = Math.Max(0, coarsePeak.Position - FullRangeAfSecondPassHalfRange);
         // The fine window is clamped to the travel. Example: a coarse peak at 50 with a maximum of
         // 1000 gives a window of 0–150.
-        var fineEnd = Math.Min(travelMaximum, coarsePeak.Position + coarseHalfRange);
+        var fineEnd = Math.Min(travelMaximum, coarsePeak.Position + FullRangeAfSecondPassHalfRange);
         SetFullRangeAfStage("3/5 FINE START");
         SetFullRangeAfCurveProgress(
             "3/5 · RETURN TO FINE START",
@@ -363,7 +361,7 @@ public partial class MainWindow : Window
             4,
             coarsePeak.Position,
             travelMaximum,
-            100,
+            FullRangeAfSecondPassHalfRange,
             FullRangeAfSecondPassSampleSpacing,
             1,
             cancellationToken);
@@ -416,12 +414,12 @@ public partial class MainWindow : Window
         var targets = BuildPositionTargets(
             0,
             maximumPosition,
-            100);
+            FullRangeAfCoarseSampleSpacing);
 
         TraceFullRangeAf(
             $"2/5 POSITION SCAN targets={targets.Count} " +
-            $"spacing={100} " +
-            $"framesPerPoint={1} discardAfterArrival={1}");
+            $"spacing={FullRangeAfCoarseSampleSpacing} " +
+            $"framesPerPoint={FullRangeAfCoarseFramesPerPoint} discardAfterArrival={FullRangeAfPostArrivalDiscardFrames}");
 
         for (var targetIndex = 1; targetIndex < targets.Count; targetIndex++)
         {
@@ -448,7 +446,7 @@ public partial class MainWindow : Window
                 GetCurrentCameraInputFrameSequence());
             var (score, frameSequence) = await MeasureAverageFocusAsync(
                 actualPosition,
-                1,
+                FullRangeAfCoarseFramesPerPoint,
                 arrivalFrameBarrier,
                 cancellationToken);
             // The accepted frame becomes the next barrier, so one frame is never scored for two
@@ -838,7 +836,7 @@ public partial class MainWindow : Window
         target = Math.Clamp(target, 0, FullRangeAfMaximumPosition);
         var position = await _serial.ReadFocusPositionAsync(cancellationToken);
         var initiallyAtTarget =
-            Math.Abs(position - target) <= 2;
+            Math.Abs(position - target) <= FullRangeAfAssignedPositionTolerance;
         ApplyFullRangeAfPosition(position);
 
         // Do not rewrite an already-correct assigned value. Doing so can leave
@@ -861,7 +859,7 @@ public partial class MainWindow : Window
             // Success needs two consecutive reads, each within ±2 of the target and within 2 of
             // each other. Any read outside the target resets the count.
             if (Math.Abs(position - target) <=
-                2)
+                FullRangeAfAssignedPositionTolerance)
             {
                 var consecutiveStableRead =
                     previousStablePosition is { } previous &&

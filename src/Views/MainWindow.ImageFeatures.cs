@@ -282,7 +282,7 @@ public partial class MainWindow
 		var region = GetRecognitionRegion(_imageSourceWidth, _imageSourceHeight);
 		// Both sides must reach the minimum in source pixels. A box that is wide but flat is
 		// rejected just like a tiny one.
-		return region.Width >= FullRangeAfPositionTolerance && region.Height >= FullRangeAfPositionTolerance;
+		return region.Width >= 24 && region.Height >= 24;
 	}
 
 	private bool TryDisplayToSourceNormalized(Point display, out double x, out double y)

@@ -123,10 +123,10 @@ namespace PelveNex.Views
         private void OnImageTextCategoryClick(object sender, RoutedEventArgs e) => ShowImageCategory(ImageTextSubmenuPanel, TextCategoryButton);
         private void OnImageMapCategoryClick(object sender, RoutedEventArgs e) => ShowImageCategory(ImageMapSubmenuPanel, MapCategoryButton);
         private void OnImageAnalyzeCategoryClick(object sender, RoutedEventArgs e) => ShowImageCategory(ImageAnalyzeSubmenuPanel, AnalyzeCategoryButton);
-        private void OnRoi200Click(object sender, RoutedEventArgs e) => SetViewRoi(FullRangeAfInitialRoiPixels);
+        private void OnRoi200Click(object sender, RoutedEventArgs e) => SetViewRoi(200);
         private void OnRoi400Click(object sender, RoutedEventArgs e) => SetViewRoi(400);
         private void OnRoi800Click(object sender, RoutedEventArgs e) => SetViewRoi(800);
-        private void OnRoiFullClick(object sender, RoutedEventArgs e) => SetViewRoi(-1);
+        private void OnRoiFullClick(object sender, RoutedEventArgs e) => SetViewRoi(ViewRoiFull);
         private void OnRoiOffClick(object sender, RoutedEventArgs e) => SetViewRoi(0);
         private void OnRecognitionDrawBoxClick(object sender, RoutedEventArgs e)
         {
@@ -180,16 +180,16 @@ namespace PelveNex.Views
             // generation.
             lock (_cameraFrameLock)
             {
-                _viewRoiSize = size is FullRangeAfInitialRoiPixels or 400 or 800 or -1 ? size : 0;
+                _viewRoiSize = size is 200 or 400 or 800 or ViewRoiFull ? size : 0;
                 _imageProcessingGeneration++;
                 _analysisStateGeneration++;
             }
             // Button states, overlays and status text are updated after the lock is released, so
             // UI work does not hold up holders of the frame lock.
-            SetToolButtonState(Roi200Button, _viewRoiSize == FullRangeAfInitialRoiPixels);
+            SetToolButtonState(Roi200Button, _viewRoiSize == 200);
             SetToolButtonState(Roi400Button, _viewRoiSize == 400);
             SetToolButtonState(Roi800Button, _viewRoiSize == 800);
-            SetToolButtonState(RoiFullButton, _viewRoiSize == -1);
+            SetToolButtonState(RoiFullButton, _viewRoiSize == ViewRoiFull);
             SetToolButtonState(RoiOffButton, _viewRoiSize == 0);
             SetToolButtonState(RoiCategoryButton, _viewRoiSize != 0 || _imageMenuCategory == ImageMenuCategory.Roi);
             UpdateImageFeatureOverlays(false);
@@ -198,10 +198,10 @@ namespace PelveNex.Views
             RequestAnalysisRefresh(true);
             var areaText = _viewRoiSize switch
             {
-                FullRangeAfInitialRoiPixels => "ROI 200 × 200 · drag the orange frame",
+                200 => "ROI 200 × 200 · drag the orange frame",
                 400 => "ROI 400 × 400 · drag the orange frame",
                 800 => "ROI 800 × 800 · drag the orange frame",
-                -1 => "ROI FULL · processing uses the complete image",
+                ViewRoiFull => "ROI FULL · processing uses the complete image",
                 _ => "ROI OFF · processing uses the complete image"
             };
             ImageModeStatusText.Text = "VIEW: " + _imageProcessingMode.ToString().ToUpperInvariant() + " · " + areaText;
@@ -233,10 +233,10 @@ namespace PelveNex.Views
         {
             return _viewRoiSize switch
             {
-                FullRangeAfInitialRoiPixels => " · ROI 200",
+                200 => " · ROI 200",
                 400 => " · ROI 400",
                 800 => " · ROI 800",
-                -1 => " · ROI FULL",
+                ViewRoiFull => " · ROI FULL",
                 _ => string.Empty
             };
         }
@@ -245,10 +245,10 @@ namespace PelveNex.Views
         {
             return _viewRoiSize switch
             {
-                FullRangeAfInitialRoiPixels => "ROI 200",
+                200 => "ROI 200",
                 400 => "ROI 400",
                 800 => "ROI 800",
-                -1 => "ROI FULL",
+                ViewRoiFull => "ROI FULL",
                 _ => "FULL"
             };
         }
@@ -426,7 +426,7 @@ namespace PelveNex.Views
             {
                 // FULL (-1) scans the whole area. Every other setting, including OFF (0), passes
                 // the current ROI size along with the SolidView mode.
-                var options = _viewRoiSize == -1
+                var options = _viewRoiSize == ViewRoiFull
                     ? BarcodeRecognitionOptions.FullArea()
                     : new BarcodeRecognitionOptions { RegionMode = BarcodeRecognitionRegionMode.SolidView, RegionSize = _viewRoiSize };
                 using var frame = await CreateFrameCaptureAsync(CaptureImageKind.Raw);

@@ -427,7 +427,7 @@ namespace PelveNex.Views
             // The restored zoom is clamped to the same 1×–maximum range as interactive zoom; the
             // offset clamp may then move the requested centre.
             _digitalZoom = Math.Clamp(
-                zoom, 1d, MaximumDigitalZoom);
+                zoom, MinimumDigitalZoom, MaximumDigitalZoom);
             double scale = GetImageFitScale() * _digitalZoom;
             Point viewCenter = GetImageViewportCenter();
             double centerImageX = normalizedCenterX * _imageSourceWidth;
@@ -449,7 +449,7 @@ namespace PelveNex.Views
 
             double targetZoom = Math.Clamp(
                 requestedZoom,
-                1d,
+                MinimumDigitalZoom,
                 MaximumDigitalZoom);
             // Digital zoom is relative to the fit scale, so 1× always means the whole image fits
             // the viewport.

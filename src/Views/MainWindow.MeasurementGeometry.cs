@@ -56,7 +56,7 @@ public partial class MainWindow : Window
         var roi = sourceGeometry ? image.RoiSize : state.ViewRoiSize;
         // Only the known ROI sizes are accepted. Anything else falls back to 0 rather than
         // producing an ROI of arbitrary size.
-        if (roi is not (-1 or 0 or 400 or 800) && roi != FullRangeAfInitialRoiPixels)
+        if (roi is not (ViewRoiFull or 0 or 200 or 400 or 800))
         {
             roi = 0;
         }

@@ -31,12 +31,12 @@ public partial class MainWindow : Window
     private int _edfAutomaticFrameCount = 5;
     private readonly List<ScreenAnnotation> _screenAnnotations = [];
     private double _pendingAnnotationFontSize = 24;
-    private double _autoLineRoiFraction = 0.012;
-    private double _autoTwoEdgeRoiFraction = 0.012;
-    private double _autoCircleRoiFraction = 0.024;
-    private double _autoTwoCircleRoiFraction = 0.024;
-    private double _autoRectangleRoiFraction = 0.024;
-    private double _autoShapeRoiFraction = 0.024;
+    private double _autoLineRoiFraction = DefaultAutoLineRoiFraction;
+    private double _autoTwoEdgeRoiFraction = DefaultAutoLineRoiFraction;
+    private double _autoCircleRoiFraction = DefaultAutoCircleRoiFraction;
+    private double _autoTwoCircleRoiFraction = DefaultAutoCircleRoiFraction;
+    private double _autoRectangleRoiFraction = DefaultAutoRectangleRoiFraction;
+    private double _autoShapeRoiFraction = DefaultAutoShapeRoiFraction;
     private readonly Dictionary<string, Bitmap?> _actionIconCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly UmSerialService _serial = new();
     private readonly UvcCameraService _camera = new();
@@ -119,11 +119,10 @@ public partial class MainWindow : Window
         _cameraImageTransform = CameraPreviewImage.RenderTransform as MatrixTransform
             ?? throw new InvalidOperationException("Camera preview MatrixTransform is missing.");
         _measurementCursorBitmap = CreateMeasurementCursorBitmap();
-        // The cursor hotspot uses FullRangeAfPositionTolerance as both coordinates. The crosshair
-        // bitmap is centred at pixel 24 of 49.
-        _measurementCursor = new Cursor(_measurementCursorBitmap, new PixelPoint(FullRangeAfPositionTolerance, FullRangeAfPositionTolerance));
+        // The cursor hotspot is the centre of the crosshair bitmap, pixel 24 of 49.
+        _measurementCursor = new Cursor(_measurementCursorBitmap, new PixelPoint(24, 24));
         _imagePanCursor = new Cursor(StandardCursorType.SizeAll);
-        _measurementPointerTimer = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(12) };
+        _measurementPointerTimer = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(MeasurementPointerUpdateIntervalMilliseconds) };
         _measurementPointerTimer.Tick += OnMeasurementPointerTimerTick;
         // Seeds the last-known connection state so the first policy-timer tick compares against
         // the real state instead of a default.

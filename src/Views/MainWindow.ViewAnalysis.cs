@@ -347,8 +347,8 @@ public partial class MainWindow : Window
 
         // A fresh monitor starts at 64x64 source pixels, or the whole frame
         // when the frame is smaller.
-        var width = (double)Math.Min(64, sourceWidth) / sourceWidth;
-        var height = (double)Math.Min(64, sourceHeight) / sourceHeight;
+        var width = (double)Math.Min(InitialAnalysisRoiPixels, sourceWidth) / sourceWidth;
+        var height = (double)Math.Min(InitialAnalysisRoiPixels, sourceHeight) / sourceHeight;
         var ordinal = Array.IndexOf(IndependentRoiAnalysisKinds, kind);
         // The position comes from the kind's index in IndependentRoiAnalysisKinds, so the monitors
         // do not stack on one spot. Index 0 gives 0.10/0.16, index 1 gives 0.25/0.25 and index 2

@@ -804,7 +804,7 @@ public partial class MainWindow : Window
         // fitScale 0.25, which gives zoom 4.0. When fitScale is above 1 (a small image fitted into
         // a large viewport), 1 / fitScale is below 1 and is clamped up to 1.0, because zoom never
         // goes below FIT. In that case _imageScale stays above 1 and the second message is shown.
-        double zoomForOnePhysicalPixel = Math.Clamp(1.0 / fitScale, 1.0, MaximumDigitalZoom);
+        double zoomForOnePhysicalPixel = Math.Clamp(1.0 / fitScale, MinimumDigitalZoom, MaximumDigitalZoom);
         ChangeDigitalZoom(zoomForOnePhysicalPixel, GetImageViewportCenter());
         // _imageScale is read after ChangeDigitalZoom has applied the clamped zoom. The 0.001
         // tolerance absorbs floating-point error from the reciprocal.

@@ -423,7 +423,7 @@ public partial class MainWindow : Window
             case 8:
                 // Keeps the automatic frame count between 3 and MaximumEdfFrames, the same range
                 // BuildEdfPositions enforces.
-                _edfAutomaticFrameCount = Math.Max(3, _edfAutomaticFrameCount - 1);
+                _edfAutomaticFrameCount = Math.Max(MinimumAutomaticEdfFrames, _edfAutomaticFrameCount - 1);
                 break;
             case 9:
                 _edfAutomaticFrameCount = Math.Min(MaximumEdfFrames, _edfAutomaticFrameCount + 1);
@@ -683,7 +683,7 @@ public partial class MainWindow : Window
     {
         // Clamps to between 3 and MaximumEdfFrames, so count - 1 in the division below is never
         // zero.
-        count = Math.Clamp(count, 3, MaximumEdfFrames);
+        count = Math.Clamp(count, MinimumAutomaticEdfFrames, MaximumEdfFrames);
         var positions = new int[count];
         for (int index = 0; index < count; index++)
             positions[index] = (int)Math.Round(start + (end - start) * (index / (double)(count - 1)));

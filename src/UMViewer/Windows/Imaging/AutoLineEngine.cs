@@ -126,7 +126,7 @@ public static class AutoLineEngine
                 // count as aligned.
                 double alignment = Math.Abs(Vector.Multiply(reference, candidate.Tangent));
                 // The second edge of a P-line should be near-parallel to the first.
-                if (alignment < Math.Cos(22.0 * Math.PI / 180.0)) continue;
+                if (alignment < Math.Cos(MaximumParallelDifferenceDegrees * Math.PI / 180.0)) continue;
                 // The penalty is scaled by the squared radius so it competes with the squared
                 // distance. At the 22° limit, 1−cos ≈ 0.073, which costs about 7% of r².
                 directionPenalty = (1.0 - alignment) * radiusSquared;
