@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using Avalonia.Controls;
 using Avalonia.Dialogs.Internal;
 using Avalonia.Headless.XUnit;
-using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
 using PelveNex.Services;
@@ -66,10 +65,8 @@ public class AipMultiJobsTests
 
         // CLOSE while a fusion runs clears the bracket, and the fusion that ends after it leaves no result.
         s.Click("AipOption4Button");
-        s.Control<Control>("AipHomePanel").GetLogicalDescendants().OfType<Button>()
-            .Single(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(label => label.Text == "CLOSE"))
-            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-        var processing = typeof(MainWindow).GetField("_hdrProcessing", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        ImageJobsTests.ClickContent(s, "AipHomePanel", "CLOSE");
+        var processing = MeasurementJobsTests.Field("_hdrProcessing");
         await s.WaitUntilAsync(() => !(bool)processing.GetValue(s.Window)!, "the fusion");
         Assert.Equal("No AIP effect active", s.Text("AipStatusText"));
     }

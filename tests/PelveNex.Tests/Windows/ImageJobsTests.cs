@@ -69,7 +69,7 @@ public class ImageJobsTests
         byte[] colour = Shown(s);
 
         // At 0.01 mm per screen pixel the 2 mm grid step (200 px) is drawn at the 180 px limit, and the caption names that spacing.
-        var scale = typeof(PelveNex.Views.MainWindow).GetField("_millimetresPerPixel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        var scale = MeasurementJobsTests.Field("_millimetresPerPixel");
         scale.SetValue(s.Window, 0.01 * ((MatrixTransform)s.Control<Image>("CameraPreviewImage").RenderTransform!).Matrix.M11); // as MAN CAL would
         for (int click = 0; click < 3; click++) s.Click("TopOverlayButton");
         Assert.Equal("Overlay GRID.", s.Text("StatusMessageText"));
@@ -259,7 +259,7 @@ public class ImageJobsTests
         box.ContextMenu!.Items.OfType<MenuItem>().Single(item => (string?)item.Header == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 
     /// <summary>Clicks the unnamed button labelled content (the label may sit under an icon) inside the panel.</summary>
-    private static void ClickContent(StandInWindow s, string panel, string content) =>
+    internal static void ClickContent(StandInWindow s, string panel, string content) =>
         s.Control<Control>(panel).GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == content
             || b.GetLogicalDescendants().OfType<TextBlock>().Any(label => label.Text == content)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 

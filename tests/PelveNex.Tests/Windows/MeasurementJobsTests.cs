@@ -287,5 +287,5 @@ public class MeasurementJobsTests
 
     private static double? MillimetresPerPixel(StandInWindow s) => (double?)Field("_millimetresPerPixel").GetValue(s.Window);
 
-    private static FieldInfo Field(string name) => typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
+    internal static FieldInfo Field(string name) => typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
 }
